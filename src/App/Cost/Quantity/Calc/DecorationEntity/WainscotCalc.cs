@@ -1,0 +1,86 @@
+using PelvaRex.App.Cost.Quantity.Map;
+using PelvaRex.App.Cost.Quantity.Utils;
+using System;
+using System.Collections.Generic;
+using System.Data;
+
+namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
+{
+    /// <summary>
+    /// Same calculation as the skirting line, using the Wainscot config: perimeter times height,
+    /// giving an area.
+    /// </summary>
+    internal class WainscotCalc : BaseCalc
+    {
+        private static List<CalcConfig> CalcConfigs { get; set; }
+        static WainscotCalc()
+        {
+            //读取配置信息，静态
+            ReadCalcConfigs();
+        }
+
+        public WainscotCalc(System.Data.DataTable dtTemplate) : base(dtTemplate)
+        {
+            //读取配置信息，静态
+            ReadCalcConfigs();
+
+
+        }
+
+        private static void ReadCalcConfigs()
+        {
+            // Reassigns the shared static list, so every instance sees the most recent read.
+            CalcConfigs = CalcConfig.ReadCalcConfigs("Wainscot");
+        }
+
+        public override List<CalcResult> CalcArea(CalcParams param)
+        {
+            List<CalcResult> results = new List<CalcResult>();
+
+            if (param == null)
+            {
+                return results;
+            }
+
+            MapResult mr = null;
+            DataRow drItem = GetListItem(param, out mr);
+            if (drItem == null)
+            {
+                return results;
+            }
+
+            CalcResult calcResult = new CalcResult();
+            calcResult.MapResult = mr;
+            // A result with a mapping error carries only MapResult and no quantity.
+            if (mr.ErrorInfo == null)
+            {
+                calcResult.Num = drItem[0].ToString();
+                calcResult.ProjCode = drItem[1].ToString();
+                calcResult.ProjName = drItem[2].ToString();
+
+                calcResult.Code = param.Code;
+                calcResult.El = param.Element;
+                calcResult.Name = param.Element.Name;
+
+
+                //表名
+                calcResult.RoomName = string.Empty;
+                calcResult.MapTableName = BaseCalc.DtTemplate.TableName;
+                calcResult.Unit = drItem[11].ToString();
+
+
+                // Square feet to square metres (0.09290304), then divided by 1000000, e.g. 20000 *
+                // 1200 * 0.09290304 / 1e6 ≈ 2.23.
+                calcResult.Quantity = param.RoomPerimeter * param.GeoProperty * 0.09290304 / 1000000;
+                calcResult.Features = CalcFeatures.GetFeatures(calcResult.El, drItem[4].ToString());
+                // Feet to metres.
+                calcResult.Elevation = CalcSet.GetElevation(calcResult.El) * 0.3048;
+                calcResult.LevelName = CalcSet.GetLevelName(calcResult.El, Double.MinValue);
+                calcResult.GeoProperty = param.GeoProperty;
+            }
+
+            results.Add(calcResult);
+            return results;
+        }
+    }
+}
