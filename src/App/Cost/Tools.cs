@@ -1,4 +1,3 @@
-using PelvaRex.RevitTools.Dialogs.WindowManager;
 using PelvaRex.RevitTools.SingleDoc;
 using Newtonsoft.Json;
 using System;

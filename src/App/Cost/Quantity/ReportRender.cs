@@ -1,7 +1,3 @@
-using PelvaRex.App.Cost.Quantity.BIM;
-using PelvaRex.Config;
-using PelvaRex.Data.Cost;
-using PelvaRex.DbCache;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;

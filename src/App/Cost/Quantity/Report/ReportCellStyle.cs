@@ -24,7 +24,7 @@ namespace PelvaRex.App.Cost.Quantity.Report
             // FontHeight is in twentieths of a point, so 9 is far below one point;
             // FontHeightInPoints would take the size in points.
             font.FontHeight = 9;
-            font.Boldweight = (short)FontBoldweight.Bold;
+            font.Boldweight = (short)FontBoldWeight.Bold;
             // 创建单元格样式
             ICellStyle styleRoom = sheet.Workbook.CreateCellStyle();
             styleRoom.BorderTop = BorderStyle.Thin;
@@ -49,7 +49,7 @@ namespace PelvaRex.App.Cost.Quantity.Report
             font.FontName = "宋体";
             // FontHeight is in twentieths of a point, so 9 gives a tiny font.
             font.FontHeight = 9;
-            font.Boldweight = (short)FontBoldweight.Bold;
+            font.Boldweight = (short)FontBoldWeight.Bold;
             // 创建单元格样式
             ICellStyle styleGrid = sheet.Workbook.CreateCellStyle();
             styleGrid.BorderTop = BorderStyle.Thin;

@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using Autodesk.Revit.DB;
 using PelvaRex.App.Cost.Quantity.Map;
+using PelvaRex.App.Cost.Quantity.Utils;
 
 namespace PelvaRex.App.Cost.Quantity.Calc.Entity
 {
