@@ -11,9 +11,9 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
     /// <summary>
     /// Cable tray takeoff: the tray length plus the gap to each connected fitting, in metres.
     /// </summary>
-    internal class Cabletray_Calc : Entity_Calc,ICalc
+    internal class CableTray_Calc : Entity_Calc,ICalc
     {
-        public Cabletray_Calc(Element element, DataTable dtTemplate) : base(element, dtTemplate)
+        public CableTray_Calc(Element element, DataTable dtTemplate) : base(element, dtTemplate)
         {
         }
 
