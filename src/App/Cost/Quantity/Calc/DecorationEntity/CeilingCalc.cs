@@ -59,7 +59,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
 
             MapResult mapRes = null;
             DataRow curDr = GetListItem(param, out mapRes);
-            if (curDr == null)
+            if (curDr == null && mapRes.ErrorInfo == null)
             {
                 return crs;
             }

@@ -44,7 +44,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
 
             MapResult mr = null;
             DataRow drItem = GetListItem(param, out mr);
-            if (drItem == null)
+            if (drItem == null && mr.ErrorInfo == null)
             {
                 return results;
             }

@@ -42,7 +42,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             }
             MapResult mr;
             var curRow = GetListItem(param, out mr);
-            if (curRow == null)
+            if (curRow == null && mr.ErrorInfo == null)
             {
                 return crs;
             }

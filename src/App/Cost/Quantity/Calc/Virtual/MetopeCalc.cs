@@ -40,7 +40,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             }
             MapResult mr;
             var curRow = GetListItem(param, out mr);
-            if (curRow == null)
+            if (curRow == null && mr.ErrorInfo == null)
             {
                 return crs;
             }
@@ -102,7 +102,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             }
             MapResult mr;
             var curRow = GetListItem(param, out mr);
-            if (curRow == null)
+            if (curRow == null && mr.ErrorInfo == null)
             {
                 return crs;
             }

@@ -39,7 +39,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             }
             MapResult mr;
             var curRow = GetListItem(param, out mr);
-            if (curRow == null)
+            if (curRow == null && mr.ErrorInfo == null)
             {
                 return crs;
             }
@@ -95,7 +95,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             }
             MapResult mr;
             var curRow = GetListItem(param, out mr);
-            if (curRow == null)
+            if (curRow == null && mr.ErrorInfo == null)
             {
                 return crs;
             }
@@ -135,7 +135,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             }
             MapResult mr;
             var curRow = GetListItem(param, out mr);
-            if (curRow == null)
+            if (curRow == null && mr.ErrorInfo == null)
             {
                 return crs;
             }

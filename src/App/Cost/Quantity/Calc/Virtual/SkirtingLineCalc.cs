@@ -34,10 +34,10 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             }
 
             MapResult mapResult = null;
-            // A null row means no bill item matched, and nothing is returned. Otherwise mapResult
-            // is dereferenced below, so it must be set whenever a row comes back.
+            // A null row without an error (no template) returns nothing; a code with no row or
+            // several rows goes on, and the result below carries the error in mapResult.
             DataRow row = this.GetListItem(param, out mapResult);
-            if(row == null)
+            if(row == null && mapResult.ErrorInfo == null)
             {
                 return results;
             }

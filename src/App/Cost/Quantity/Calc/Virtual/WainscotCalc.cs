@@ -38,7 +38,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
 
             MapResult mapResult = null;
             DataRow row = this.GetListItem(param, out mapResult);
-            if(row == null)
+            if(row == null && mapResult.ErrorInfo == null)
             {
                 return results;
             }
