@@ -206,6 +206,8 @@ namespace Autodesk.Revit.DB
             Geometry.Clear();
             Geometry.AddRange(shape);
         }
+
+        public void SetName(string name) => Name = name;
     }
 
     public class ElementSet : IEnumerable

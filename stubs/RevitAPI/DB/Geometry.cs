@@ -49,6 +49,7 @@ namespace Autodesk.Revit.DB
         public static Transform Identity => new Transform();
         public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
         public XYZ OfPoint(XYZ p) => p + Origin;
+        public XYZ OfVector(XYZ v) => v;
     }
 
     public abstract class GeometryObject { }
