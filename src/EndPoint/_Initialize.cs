@@ -208,4 +208,39 @@ namespace PelvaRex.EndPoint
         }
     }
     #endregion
+
+    #region Decoration Place
+
+    /// <summary>
+    /// 设置做法
+    /// </summary>
+    [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+    [Autodesk.Revit.Attributes.Journaling(Autodesk.Revit.Attributes.JournalingMode.NoCommandData)]
+    [Autodesk.Revit.Attributes.Regeneration(Autodesk.Revit.Attributes.RegenerationOption.Manual)]
+    public class SetPractice : Autodesk.Revit.UI.IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(Autodesk.Revit.UI.ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
+        {
+            try
+            {
+                _Initialize.CheckLoginStatus();
+
+                _Initialize.CheckCodeParameterExist(commandData.Application.ActiveUIDocument.Document);
+
+                _Initialize.RegistEvent(commandData.Application);
+
+                var setPracticeForm = new App.Cost.Pretreatment.DecorationPlace.SetPracticeForm(commandData.Application.ActiveUIDocument);
+                // 非模态显示：布置通过外部事件进行，窗体保持打开，文档关闭时由DocumentClosedHandler关闭
+                setPracticeForm.Show();
+
+                return Autodesk.Revit.UI.Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                Common.ShowExceptionMsg(ex.Message);
+                return Autodesk.Revit.UI.Result.Failed;
+            }
+        }
+    }
+    #endregion
 }
