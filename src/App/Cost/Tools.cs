@@ -97,6 +97,7 @@ namespace PelvaRex.App.Cost
                                 ret.ConcreteGrade = reader["concrete_grade"].ToString();
                                 ret.MortarType = reader["mortar_type"].ToString();
                                 ret.MortarGrade = reader["mortar_grade"].ToString();
+                                reader.Close();
                                 return ret;
                             }
                         }
@@ -110,8 +111,8 @@ namespace PelvaRex.App.Cost
             }
             finally
             {
-                // Closing the connection in finally also covers the early return from inside the
-                // loop.
+                // Closing the connection does not end an unfinished read, which would keep the database
+                // locked against writes, so the early return inside the loop closes the reader first.
                 conn.Close();
             }
         }
