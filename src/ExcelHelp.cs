@@ -269,12 +269,14 @@ namespace PelvaRex
             if (dt == null || (startIdx < 0) || sheet == null)
                 return false;
             IRow ro = sheet.GetRow(startIdx);
-            // The template row is read before any CreateRow call, which would replace it at i = 0.
+            // The first data row is written into the template row itself, so its height and cell
+            // styles stay readable: CreateRow on its index or setting its RowStyle clears them (XSSF).
             ICellStyle style = ro.RowStyle;
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                IRow row = sheet.CreateRow(startIdx + i);
-                row.RowStyle = style;
+                IRow row = i == 0 ? ro : sheet.CreateRow(startIdx + i);
+                if (row != ro)
+                    row.RowStyle = style;
                 row.Height = ro.Height;
 
                 for (int j = 0; j < dt.Columns.Count; j++)
@@ -284,7 +286,7 @@ namespace PelvaRex
                     ICell cell = row.CreateCell(j);
                     if (cs != null)
                     {
-                        cell.CellStyle = roCell.CellStyle;
+                        cell.CellStyle = cs;
                         // This sets wrap text on the shared style object, so every cell using that
                         // style wraps, not just the new ones.
                         cs.WrapText = true;
