@@ -15,7 +15,7 @@ namespace Autodesk.Revit.DB
             Application = application;
             PathName = pathName;
             ActiveView = new View { Name = "{三维}" };
-            Add(ActiveView);
+            Add(ActiveView, nextId++);
         }
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public string PathName { get; }
