@@ -98,7 +98,7 @@ namespace PelvaRex.EndPoint
         private static Assembly AssemblyResolveHandler(object sender, ResolveEventArgs args)
         {
             //解析引用的外部Dll，写绝对路径
-            string tempName = args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+            string tempName = new AssemblyName(args.Name).Name + ".dll";
             string coderefdll = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), tempName);
             if (System.IO.File.Exists(coderefdll)) return Assembly.LoadFrom(coderefdll);
 
