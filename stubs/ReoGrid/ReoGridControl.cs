@@ -31,8 +31,14 @@ namespace unvell.ReoGrid
 
         public IReadOnlyList<Worksheet> Worksheets => worksheets;
 
-        /// <summary>The sheet drawn: the first one.</summary>
-        public Worksheet CurrentWorksheet => worksheets.FirstOrDefault();
+        private Worksheet currentWorksheet;
+
+        /// <summary>The sheet drawn: the one set, else the first one.</summary>
+        public Worksheet CurrentWorksheet
+        {
+            get => worksheets.Contains(currentWorksheet) ? currentWorksheet : worksheets.FirstOrDefault();
+            set { currentWorksheet = value; UpdateLayout(); }
+        }
 
         public Worksheet GetWorksheetByName(string name) => worksheets.FirstOrDefault(w => w.Name == name);
 

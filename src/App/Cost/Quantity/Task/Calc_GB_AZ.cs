@@ -293,6 +293,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
                         File.Delete(exportFileName);
                     }
                     Workbook.SaveAs(workBook, exportFileName);
+                    this.ReportName = exportFileName;
                 }
             }
             catch (Exception exception)
