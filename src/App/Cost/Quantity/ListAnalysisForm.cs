@@ -68,11 +68,12 @@ namespace PelvaRex.App.Cost.Quantity
             dgvError.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = "TypeName", HeaderText = "类型" });
             dgvError.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = "Code", HeaderText = "构件分类编码" });
             dgvError.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = "ErrMsg", HeaderText = "错误信息", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
-            var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterDistance = 520 };
+            var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
             split.Panel1.Controls.Add(reoGridControl1);
             split.Panel2.Controls.Add(dgvError);
             Controls.Add(split);
             Controls.Add(panel);
+            split.SplitterDistance = 520;
         }
 
         /// <summary>
