@@ -208,4 +208,38 @@ namespace PelvaRex.EndPoint
         }
     }
     #endregion
+
+    #region List Analysis
+
+    /// <summary>
+    /// 工程量分析
+    /// </summary>
+    [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+    [Autodesk.Revit.Attributes.Journaling(Autodesk.Revit.Attributes.JournalingMode.NoCommandData)]
+    [Autodesk.Revit.Attributes.Regeneration(Autodesk.Revit.Attributes.RegenerationOption.Manual)]
+    public class ListAnalysis : Autodesk.Revit.UI.IExternalCommand
+    {
+        public Autodesk.Revit.UI.Result Execute(Autodesk.Revit.UI.ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
+        {
+            try
+            {
+                _Initialize.CheckLoginStatus();
+
+                _Initialize.CheckCodeParameterExist(commandData.Application.ActiveUIDocument.Document);
+
+                _Initialize.RegistEvent(commandData.Application);
+
+                var listAnalysisForm = new App.Cost.Quantity.ListAnalysisForm(commandData.Application.ActiveUIDocument);
+                listAnalysisForm.ShowDialog();
+
+                return Autodesk.Revit.UI.Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                Common.ShowExceptionMsg(ex.Message);
+                return Autodesk.Revit.UI.Result.Failed;
+            }
+        }
+    }
+    #endregion
 }
