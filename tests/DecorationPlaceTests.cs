@@ -5,7 +5,9 @@ using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using PelvaRex.App.Cost;
 using PelvaRex.App.Cost.Pretreatment.DecorationPlace;
+using PelvaRex.App.Cost.Quantity.Calc;
 using PelvaRex.EndPoint;
 using PelvaRex.RevitTools.SingleDoc;
 using Xunit;
@@ -66,8 +68,8 @@ namespace PelvaRex.Tests
                 Assert.True(form.Visible);
                 Assert.False(form.Modal);
 
-                var practice = AddPractice(form, "墙面做法", "Metope");
-                Grid(form, "dgvItem").Rows.Add("011201", 20.0, false, 0.0, 0.0);
+                var practice = AddPractice(form, "天棚做法", "Ceiling");
+                Grid(form, "dgvItem").Rows.Add("011301", 0.0, false, 0.0, 0.0);
                 Click(form, "btnSave");
                 int id = (int)practice.Cells["id"].Value;
 
@@ -100,6 +102,12 @@ namespace PelvaRex.Tests
                 Assert.Equal(new HashSet<string> { "0,0,11.606", "30,0,11.606", "30,20,11.606", "0,20,11.606" }, Points(floorFace.GetEdgesAsCurveLoops().Single()));
                 // The decoration lies outside the floor, below its underside.
                 Assert.True(_Geometry.GetSolids(shapes[1]).Single().Faces.Cast<PlanarFace>().All(f => f.Origin.Z <= 11.606 + 1e-9));
+
+                // The civil analysis counts the decorations: the ceiling practice by the decorated face's area.
+                CalcFactory.LoadSpecialTypeNode();
+                var template = ExcelHelp.ImportToDataTable(Path.Combine(GlobalSet.ConfigPath, "算量模板", "国标清单算量模板.xlsx"), "土建");
+                var counted = CalcSet.GetTjCalcInstance(doc, true).OfType<DirectShape>().SelectMany(e => CalcFactory.CreateCalcInstance(e, template).Start());
+                Assert.Equal(new[] { applyCut ? 340 : 360, 600 }.Select(a => Math.Round(a * 0.09290304, 6)), counted.Select(c => Math.Round(c.Quantity, 6)));
             }
             finally
             {
