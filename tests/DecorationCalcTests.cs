@@ -48,7 +48,9 @@ namespace PelvaRex.Tests
                 .Replace("WAIN", AddPractice(projId, "墙裙", "Wainscot", "011204 1200 0 0 0").ToString())
                 .Replace("FLOOR", AddPractice(projId, "楼面", "Flooring", "011101 30 0 0 0").ToString());
             File.WriteAllText(path, json);
-            return new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(path);
+            Document doc = new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(path);
+            File.Delete(path);
+            return doc;
         }
 
         private static int AddPractice(int projId, string name, string place, params string[] items)

@@ -15,7 +15,9 @@ namespace PelvaRex.Tests
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(path, json);
-            return new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(path);
+            Document doc = new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(path);
+            File.Delete(path);
+            return doc;
         }
 
         public static DataTable Template(params (int Column, string Text)[][] rows)
