@@ -85,7 +85,6 @@ namespace Autodesk.Revit.DB
         private readonly Document document;
         private FailureHandlingOptions options = new FailureHandlingOptions();
         public Transaction(Document document, string name) { this.document = document; }
-        public TransactionStatus GetStatus() { return status; }
         private TransactionStatus status;
         public FailureHandlingOptions GetFailureHandlingOptions() => options;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => this.options = options;

@@ -119,7 +119,6 @@ namespace Autodesk.Revit.DB
     public class ParameterSet : IEnumerable
     {
         internal readonly List<Parameter> Items = new List<Parameter>();
-        public int Size => Items.Count;
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 

@@ -85,7 +85,6 @@ namespace Autodesk.Revit.DB
         public static CurveLoop CreateViaCopy(CurveLoop loop) => new CurveLoop { curves = loop.curves.ToList() };
         public void Transform(Transform transform) { curves = curves.Select(c => c.CreateTransformed(transform)).ToList(); }
         public double GetExactLength() => curves.Sum(c => c.Length);
-        public int NumberOfCurves() => curves.Count;
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         internal List<XYZ> Points => curves.Select(c => c.GetEndPoint(0)).ToList();
@@ -101,7 +100,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> curves = new List<Curve>();
         public void Append(Curve curve) => curves.Add(curve);
-        public int Size => curves.Count;
         public IEnumerator GetEnumerator() => curves.GetEnumerator();
     }
 
@@ -109,7 +107,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<CurveArray> arrays = new List<CurveArray>();
         public void Append(CurveArray array) => arrays.Add(array);
-        public int Size => arrays.Count;
         public IEnumerator GetEnumerator() => arrays.GetEnumerator();
     }
 
@@ -170,7 +167,6 @@ namespace Autodesk.Revit.DB
     public class FaceArray : IEnumerable
     {
         internal readonly List<Face> Items = new List<Face>();
-        public int Size => Items.Count;
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
