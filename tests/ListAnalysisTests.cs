@@ -186,6 +186,8 @@ namespace PelvaRex.Tests
                 reportName = form.CurrentTask.GetReportName();
                 Assert.Equal("完成", form.lblPrompt.Text);
                 Assert.Equal("国标安装成本测算清单表", form.reoGridControl1.CurrentWorksheet.Name);
+                // 窗体显示输出的清单
+                Assert.Contains(Enumerable.Range(0, form.reoGridControl1.CurrentWorksheet.Rows), r => form.reoGridControl1.CurrentWorksheet[r, 1] == "031001006001");
                 // 两个管件没有构件分类编码
                 Assert.Equal(new[] { "1009", "1011" }, form.dgvError.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value.ToString()));
             });
