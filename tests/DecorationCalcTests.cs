@@ -97,17 +97,20 @@ namespace PelvaRex.Tests
             var crs = Run(OpenModel(), 2001, Template());
 
             // 地面: mortar 32 mm → 2 × 5 mm above 20; fine stone with mesh Φ6@200 (0.222 kg/m) gives
-            // the mesh weight, without mesh or mortar row otherwise; waterproof area + perimeter × upturn.
+            // the mesh weight, without mesh or mortar row otherwise; waterproof area + perimeter × upturn:
+            // (600 + 100 × 300 / 304.8) ft² × 0.09290304 = 55.741824 + 9.144 = 64.885824 m².
             Assert.Equal("011101001001=55.741824 011101001002=111.4836 011101003001=55.741824 010515003001=0.1485 "
-                + "011101003001=55.741824 010904001001=55.744611 "
+                + "011101003001=55.741824 010904001001=64.885824 "
                 // 墙面: wall area = perimeter × height; mortar 20 mm → 1 × 5 mm above 15; putty 3
-                // coats → 1 extra; latex 5 coats → 2 extra.
+                // coats → 1 extra; latex 5 coats → 2 extra; waterproof as the floor's, 64.885824.
                 + "011201001001=111.483648 011201001002=111.4836 011406003001=111.483648 011406003002=111.483648 "
-                + "011407001001=111.483648 011407001002=222.967296 010903001001=55.744611 "
+                + "011407001001=111.483648 011407001002=222.967296 010903001001=64.885824 "
                 // 天棚: a code in no list gets no increase row; putty 2 coats (not above the base) → 0.
                 + "011301001001=55.741824 011406003001=55.741824 011406003002=0 "
-                // 踢脚: perimeter × height; 屋面: volume = area × thickness, mortar 20 mm → 0, waterproof.
-                + "011105001001=0.001394 011001001001=5.574182 011101001001=55.741824 011101001002=0 010902001001=55.744147",
+                // 踢脚: perimeter × height, 100 × 0.3048 m × 0.150 m = 4.572; 屋面: volume = area ×
+                // thickness, mortar 20 mm → 0, waterproof 55.741824 + 100 × 250 / 304.8 × 0.09290304
+                // = 55.741824 + 7.62 = 63.361824.
+                + "011105001001=4.572 011001001001=5.574182 011101001001=55.741824 011101001002=0 010902001001=63.361824",
                 Rows(crs));
             Assert.All(crs, c => Assert.Null(c.MapResult.ErrorInfo));
             Assert.All(crs, c => Assert.Equal("1F", c.LevelName));
@@ -124,8 +127,9 @@ namespace PelvaRex.Tests
             var crs = Run(doc, 3001, dt);
             Assert.Equal("011301001001=55.370212 011407001001=55.370212 011407001002=55.370212", Rows(crs));
             Assert.All(crs, c => Assert.Equal(doc.GetElement(new ElementId(3001)).Name, c.Name));
-            // Wainscot: outer loop length (84 ft, the window hole left out) × 1200.
-            Assert.Equal("011204003001=0.009365", Rows(Run(doc, 3002, dt)));
+            // Wainscot: outer loop length (84 ft, the window hole left out) × 1200 mm:
+            // 84 × 0.3048 m × 1.2 m = 30.72384 m².
+            Assert.Equal("011204003001=30.72384", Rows(Run(doc, 3002, dt)));
             // Flooring has no calculator among the decoration calculators.
             Assert.Empty(Run(doc, 3003, dt));
         }

@@ -71,10 +71,9 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
                 calcResult.Unit = drItem[11].ToString();
 
             
-                // 0.09290304 is square feet to square metres; dividing by 1000000 means both
-                // inputs are expected in units whose product is a million times too large, e.g.
-                // 10000 * 150 * 0.09290304 / 1e6 ≈ 0.139.
-                calcResult.Quantity = param.RoomPerimeter * param.GeoProperty * 0.09290304 / 1000000;
+                // The length in metres (ft × 0.3048) × the height in metres (mm / 1000), e.g. 100 ft ×
+                // 150 mm gives 30.48 × 0.15 = 4.572.
+                calcResult.Quantity = param.RoomPerimeter * 0.3048 * param.GeoProperty / 1000;
                 calcResult.Features = CalcFeatures.GetFeatures( calcResult.El , drItem[4].ToString());
                 // Revit internal length is feet; 0.3048 converts it to metres.
                 calcResult.Elevation = CalcSet.GetElevation(calcResult.El)*0.3048;

@@ -69,9 +69,9 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
                 calcResult.Unit = drItem[11].ToString();
 
 
-                // Square feet to square metres (0.09290304), then divided by 1000000, e.g. 20000 *
-                // 1200 * 0.09290304 / 1e6 ≈ 2.23.
-                calcResult.Quantity = param.RoomPerimeter * param.GeoProperty * 0.09290304 / 1000000;
+                // The length in metres (ft × 0.3048) × the height in metres (mm / 1000), e.g. 84 ft ×
+                // 1200 mm gives 25.6032 × 1.2 ≈ 30.72.
+                calcResult.Quantity = param.RoomPerimeter * 0.3048 * param.GeoProperty / 1000;
                 calcResult.Features = CalcFeatures.GetFeatures(calcResult.El, drItem[4].ToString());
                 // Feet to metres.
                 calcResult.Elevation = CalcSet.GetElevation(calcResult.El) * 0.3048;

@@ -115,10 +115,9 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 cr.RoomName = param.Room.Name;
                 cr.MapTableName = DtTemplate.TableName;
                 cr.Unit = curRow[11].ToString();
-                // Adds the upturn along the walls. Perimeter (ft) × height (mm) / 1e6 is not a
-                // consistent ft² term, so a change of units must keep this formula in step with
-                // the other waterproof calculators.
-                cr.Quantity = (param.RoomGroundArea + param.RoomPerimeter * param.GeoProperty / 1000000.0) * 0.09290304;
+                // Adds the upturn along the walls: perimeter (ft) × height (mm / 304.8, in ft) is in
+                // ft², like the ground area; the other waterproof calculators use the same formula.
+                cr.Quantity = (param.RoomGroundArea + param.RoomPerimeter * param.GeoProperty / 304.8) * 0.09290304;
                 cr.Features = CalcFeatures.GetFeatures(cr.El, curRow[4].ToString());
                 cr.LevelName = CalcSet.GetLevelName(cr.El, double.MinValue);
                 cr.GeoProperty = param.GeoProperty;

@@ -121,7 +121,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 cr.Name = param.Room.Name;
                 cr.MapTableName = DtTemplate.TableName;
                 cr.Unit = curRow[11].ToString();
-                cr.Quantity = (param.RoomGroundArea + param.RoomPerimeter * param.GeoProperty / 1000000.0) * 0.09290304;
+                cr.Quantity = (param.RoomGroundArea + param.RoomPerimeter * param.GeoProperty / 304.8) * 0.09290304;
                 cr.Features = CalcFeatures.GetFeatures(cr.El, curRow[4].ToString());
                 cr.LevelName = CalcSet.GetLevelName(cr.El, double.MinValue);
                 cr.GeoProperty = param.GeoProperty;

@@ -154,8 +154,8 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 cr.MapTableName = DtTemplate.TableName;
                 cr.Unit = curRow[11].ToString();
                 // Same formula as the floor waterproofing: ground area plus perimeter ×
-                // GeoProperty / 1e6, converted from ft².
-                cr.Quantity = (param.RoomGroundArea + param.RoomPerimeter * param.GeoProperty / 1000000.0) * 0.09290304;
+                // GeoProperty / 304.8 (the upturn in ft), converted from ft².
+                cr.Quantity = (param.RoomGroundArea + param.RoomPerimeter * param.GeoProperty / 304.8) * 0.09290304;
                 cr.Features = CalcFeatures.GetFeatures(cr.El, curRow[4].ToString());
                 cr.LevelName = CalcSet.GetLevelName(cr.El, double.MinValue);
                 cr.GeoProperty = param.GeoProperty;
