@@ -1,6 +1,7 @@
 using System.Linq;
 using Autodesk.Revit.DB;
 using PelvaRex.App.Cost.Pretreatment.DecorationPlace;
+using PelvaRex.RevitTools.Member;
 using PelvaRex.RevitTools.SingleDoc;
 using Xunit;
 
@@ -58,6 +59,39 @@ namespace PelvaRex.Tests
             Assert.Equal(2, info.CurveLoops.Count);
             Assert.Equal(40, info.MainCurveLoop.GetExactLength(), 9);
             Assert.Equal(8, Assert.Single(info.OpeningCurveLoops).GetExactLength(), 9);
+        }
+
+        [Fact]
+        public void WallAndBeam_TakeTheWidthOfTheirSection()
+        {
+            // Along x: a wall 0.5 ft thick and 3 ft high, a beam 1 ft wide and 2 ft deep.
+            Document doc = TestModel.Load(@"{ 'elements': [
+  { 'id': 1, 'class': 'Wall', 'category': 'OST_Walls', 'curve': [ [0, 0, 0], [10, 0, 0] ],
+    'solid': { 'loops': [ [ [0, -0.25, 0], [10, -0.25, 0], [10, 0.25, 0], [0, 0.25, 0] ] ], 'direction': [0, 0, 1], 'depth': 3 } },
+  { 'id': 2, 'class': 'FamilyInstance', 'category': 'OST_StructuralFraming', 'curve': [ [0, 5, 10], [10, 5, 10] ],
+    'solid': { 'loops': [ [ [0, 4.5, 8], [10, 4.5, 8], [10, 5.5, 8], [0, 5.5, 8] ] ], 'direction': [0, 0, 1], 'depth': 2 } } ] }");
+
+            var wall = new _Wall((Wall)doc.GetElement(new ElementId(1)));
+            var beam = new _StructuralFraming((FamilyInstance)doc.GetElement(new ElementId(2)));
+
+            Assert.Equal(0.5, wall.Width, 9);
+            Assert.Equal(3, wall.Height, 9);
+            Assert.Equal(1, beam.Width, 9);
+            Assert.Equal(2, beam.Height, 9);
+        }
+
+        [Fact]
+        public void SetJoin_LetsAStructuralWallCutABeam()
+        {
+            // The wall's 结构 is a yes/no, which reads 1.
+            Document doc = TestModel.Load(@"{ 'elements': [
+  { 'id': 1, 'class': 'Wall', 'category': 'OST_Walls', 'parameters': [ { 'name': '结构', 'group': 'PG_STRUCTURAL', 'value': 1 } ] },
+  { 'id': 2, 'class': 'FamilyInstance', 'category': 'OST_StructuralFraming' } ] }");
+            Element wall = doc.GetElement(new ElementId(1)), beam = doc.GetElement(new ElementId(2));
+
+            _Join.SetJoin(beam, wall);
+
+            Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(doc, wall, beam));
         }
     }
 }

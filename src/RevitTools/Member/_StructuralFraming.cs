@@ -55,9 +55,9 @@ namespace PelvaRex.RevitTools.Member
                     XYZ min = face.Evaluate(bounding.Min);
                     XYZ max = face.Evaluate(bounding.Max);
                     Height = System.Math.Abs(max.Z - min.Z);
-                    // This is the diagonal between opposite corners, not the horizontal width. A
-                    // 0.3 by 0.6 section gives about 0.67.
-                    Width = max.DistanceTo(min);
+                    // The horizontal distance between opposite corners, so the height is left out:
+                    // a 0.3 by 0.6 section gives 0.3.
+                    Width = new XYZ(max.X, max.Y, 0).DistanceTo(new XYZ(min.X, min.Y, 0));
                     BaseElevation = min.Z;
                     TopElevation = max.Z;
                     break;

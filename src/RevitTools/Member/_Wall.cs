@@ -51,9 +51,9 @@ namespace PelvaRex.RevitTools.Member
                     XYZ min = face.Evaluate(bounding.Min);
                     XYZ max = face.Evaluate(bounding.Max);
                     Height = System.Math.Abs(max.Z - min.Z);
-                    // This is the corner-to-corner diagonal of the end face, so it mixes thickness
-                    // with height.
-                    Width = max.DistanceTo(min);
+                    // The horizontal distance between opposite corners of the end face: the
+                    // thickness, without the height.
+                    Width = new XYZ(max.X, max.Y, 0).DistanceTo(new XYZ(min.X, min.Y, 0));
                     BaseElevation = min.Z;
                     TopElevation = max.Z;
                     break;

@@ -85,18 +85,18 @@ namespace PelvaRex.RevitTools.SingleDoc
                     priority = CategoryPriority.结构柱;
                     break;
                 case Autodesk.Revit.DB.BuiltInCategory.OST_Walls:
-                    // This compares the display string of the "结构" parameter with "是". If the
-                    // parameter lookup returns null, ToString throws, and SetJoin's catch swallows
-                    // the exception.
+                    // The "结构" parameter reads "是" as text, or 1 where it is a yes/no stored as an
+                    // integer. If the parameter lookup returns null, ToString throws, and SetJoin's
+                    // catch swallows the exception.
                     value = _Parameter.GetParameter(element, "结构", new List<Autodesk.Revit.DB.BuiltInParameterGroup> { Autodesk.Revit.DB.BuiltInParameterGroup.PG_STRUCTURAL }).ToString();
-                    priority = value == "是" ? CategoryPriority.结构墙 : CategoryPriority.建筑墙;
+                    priority = value == "是" || value == "1" ? CategoryPriority.结构墙 : CategoryPriority.建筑墙;
                     break;
                 case Autodesk.Revit.DB.BuiltInCategory.OST_StructuralFraming:
                     priority = CategoryPriority.梁;
                     break;
                 case Autodesk.Revit.DB.BuiltInCategory.OST_Floors:
                     value = _Parameter.GetParameter(element, "结构", new List<Autodesk.Revit.DB.BuiltInParameterGroup> { Autodesk.Revit.DB.BuiltInParameterGroup.PG_STRUCTURAL }).ToString();
-                    priority = value == "是" ? CategoryPriority.结构板 : CategoryPriority.建筑板;
+                    priority = value == "是" || value == "1" ? CategoryPriority.结构板 : CategoryPriority.建筑板;
                     break;
             }
 
