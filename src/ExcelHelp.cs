@@ -47,7 +47,11 @@ namespace PelvaRex
 
             ISheet sheet = workbook.GetSheet(sheetName);
 
-            IRow headerRow = sheet.GetRow(0);
+            if (sheet == null)
+                return null;
+
+            // An empty sheet has no header row; it gives an empty table.
+            IRow headerRow = sheet.GetRow(0) ?? sheet.CreateRow(0);
 
             // LastCellNum is one past the last header cell, so it is used as an exclusive bound;
             // data cells beyond the header width are dropped.
@@ -59,7 +63,8 @@ namespace PelvaRex
 
                 string colName = String.Empty;
 
-                if (cell != null)
+                // A repeated heading is left to the table to name, as an empty one is.
+                if (cell != null && !table.Columns.Contains(cell.ToString()))
                     colName = cell.ToString();
 
                 table.Columns.Add(new DataColumn(colName));
@@ -74,15 +79,17 @@ namespace PelvaRex
                     DataRow dataRow = table.NewRow();
 
                     // Starting at the row's own FirstCellNum leaves earlier columns as DBNull, not
-                    // "", which the blank-row check below treats as empty too.
-                    for (int j = row.FirstCellNum; j < cellCount; j++)
+                    // "", which the blank-row check below treats as empty too. Cells are placed
+                    // from the header's first cell on, and a row without cells (FirstCellNum -1)
+                    // gives an empty row.
+                    for (int j = Math.Max(row.FirstCellNum, headerRow.FirstCellNum); j < cellCount; j++)
                     {
                         ICell cell = row.GetCell(j);
 
                         if (cell == null)
-                            dataRow[j] = "";
+                            dataRow[j - headerRow.FirstCellNum] = "";
                         else
-                            dataRow[j] = cell.ToString().Trim();
+                            dataRow[j - headerRow.FirstCellNum] = cell.ToString().Trim();
 
                     }
 
@@ -146,7 +153,7 @@ namespace PelvaRex
                 DataTable table = new DataTable();
 
                 ISheet sheet = workbook.GetSheetAt(sheetIdx);
-                IRow headerRow = sheet.GetRow(0);
+                IRow headerRow = sheet.GetRow(0) ?? sheet.CreateRow(0);
                 int cellCount = headerRow.LastCellNum;
 
                 for (int j = headerRow.FirstCellNum; j < cellCount; j++)
@@ -155,7 +162,7 @@ namespace PelvaRex
 
                     string colName = String.Empty;
 
-                    if (cell != null)
+                    if (cell != null && !table.Columns.Contains(cell.ToString()))
                         colName = cell.ToString();
 
                     table.Columns.Add(new DataColumn(colName));
@@ -169,14 +176,14 @@ namespace PelvaRex
                     {
                         DataRow dataRow = table.NewRow();
 
-                        for (int j = row.FirstCellNum; j < cellCount; j++)
+                        for (int j = Math.Max(row.FirstCellNum, headerRow.FirstCellNum); j < cellCount; j++)
                         {
                             ICell cell = row.GetCell(j);
 
                             if (cell == null)
-                                dataRow[j] = "";
+                                dataRow[j - headerRow.FirstCellNum] = "";
                             else
-                                dataRow[j] = cell.ToString().Trim();
+                                dataRow[j - headerRow.FirstCellNum] = cell.ToString().Trim();
 
                         }
 
@@ -229,7 +236,8 @@ namespace PelvaRex
             if (workbook == null)
                 return false;
 
-            ISheet sheet = workbook.CreateSheet(dt.TableName);
+            // A table without a name goes to a sheet of the workbook's default name.
+            ISheet sheet = string.IsNullOrEmpty(dt.TableName) ? workbook.CreateSheet() : workbook.CreateSheet(dt.TableName);
 
             if (sheet == null)
                 return false;

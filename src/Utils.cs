@@ -6,20 +6,29 @@ namespace PelvaRex
     internal class Utils
     {
         /// <summary>
-        /// This copies by reflection, field by field. The type needs a parameterless constructor,
-        /// and a cyclic reference recurses without end.
+        /// This copies by reflection, field by field. The type needs a parameterless constructor
+        /// (arrays aside, which must have one dimension), and a cyclic reference recurses without
+        /// end.
         /// </summary>
         public static T DeepCopy<T>(T obj)
         {
             if (obj == null) return obj;
-            // Strings and value types are returned as they are, because they need no separate
-            // copy.
-            if (obj is string || obj.GetType().IsValueType) return obj;
+            // Strings, primitives and enums are returned as they are, because they need no
+            // separate copy; a struct's fields are copied like a class's.
+            if (obj is string || obj.GetType().IsPrimitive || obj.GetType().IsEnum) return obj;
+
+            // An array has no parameterless constructor: its clone gets a copy of each element.
+            if (obj is Array array)
+            {
+                Array copy = (Array)array.Clone();
+                for (int i = 0; i < array.Length; i++) copy.SetValue(DeepCopy(array.GetValue(i)), i);
+                return (T)(object)copy;
+            }
 
             object retval = Activator.CreateInstance(obj.GetType());
-            // Static fields are included, so each copy writes them back onto the shared static
-            // state.
-            FieldInfo[] fields = obj.GetType().GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+            // Only instance fields: static ones are shared state, and const or readonly ones can
+            // not be set.
+            FieldInfo[] fields = obj.GetType().GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             foreach (var field in fields)
             {
                 field.SetValue(retval, DeepCopy(field.GetValue(obj)));

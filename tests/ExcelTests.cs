@@ -44,6 +44,46 @@ namespace PelvaRex.Tests
             Assert.Equal("乙", dt.Rows[1]["项目名称"]);
         }
 
+        [Fact]
+        public void ImportToDataTable_TakesHeadingsFromTheirFirstCellAndRowsWithoutCells()
+        {
+            // Headings in columns 1 and 2, an item, a row without cells; an empty second sheet.
+            IWorkbook workbook = new XSSFWorkbook();
+            ISheet sheet = workbook.CreateSheet("表");
+            string[][] rows = { new[] { "项目编码", "项目名称" }, new[] { "A", "甲" } };
+            for (int i = 0; i < rows.Length; i++)
+            {
+                sheet.CreateRow(i).CreateCell(1).SetCellValue(rows[i][0]);
+                sheet.GetRow(i).CreateCell(2).SetCellValue(rows[i][1]);
+            }
+            sheet.CreateRow(2);
+            workbook.CreateSheet("空");
+            string path = TempFile(".xlsx");
+            using (FileStream fs = File.Create(path))
+            {
+                workbook.Write(fs);
+            }
+
+            DataTable dt = ExcelHelp.ImportToDataTable(path, "表");
+
+            Assert.Equal(new[] { "项目编码", "项目名称" }, dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new object[] { "A", "甲" }, dt.Rows[0].ItemArray);
+            Assert.Null(ExcelHelp.ImportToDataTable(path, "缺少的表"));
+            DataTable empty = ExcelHelp.ImportToDataSet(path).Tables["空"];
+            Assert.Equal(0, empty.Columns.Count + empty.Rows.Count);
+        }
+
+        [Fact]
+        public void CreateExcel_WritesATableWithoutAName()
+        {
+            DataTable dt = new DataTable { Columns = { "楼层" } };
+            dt.Rows.Add("1F");
+            string path = TempFile(".xlsx");
+
+            Assert.True(ExcelHelp.CreateExcel(dt, path));
+            Assert.Equal("1F", ExcelHelp.ImportToDataSet(path).Tables[0].Rows[0]["楼层"]);
+        }
+
         [Theory]
         [InlineData(".xls")]
         [InlineData(".xlsx")]
