@@ -6,7 +6,10 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 using PelvaRex.App.Cost.Quantity.Calc;
+using Deco = PelvaRex.App.Cost.Quantity.Calc.DecorationEntity;
+using Virtual = PelvaRex.App.Cost.Quantity.Calc.Virtual;
 using Xunit;
 
 namespace PelvaRex.Tests
@@ -147,6 +150,44 @@ namespace PelvaRex.Tests
             Assert.Equal("Pipe_Calc", pick(3004));
             Assert.Equal("CableTray_Calc", pick(3005));
             Assert.Equal("Generic_Calc", pick(3006));
+        }
+
+        [Fact]
+        public void Calculators_LookUpTheirOwnTemplate()
+        {
+            // Calculators built later on a template without 011301 leave the first ones' lookups alone.
+            var doc = OpenModel();
+            DataTable other = Template();
+            other.Rows.Remove(other.Rows.Cast<DataRow>().Single(r => r[3].ToString() == "011301"));
+            var deco = new Deco.CeilingCalc(Template());
+            var room = new Virtual.CeilingCalc(Template());
+            new Deco.CeilingCalc(other);
+            new Virtual.CeilingCalc(other);
+
+            var crs = deco.Calc(new Deco.CalcParams { Element = doc.GetElement(new ElementId(3001)), Code = "011301" })
+                .Concat(room.Calc(new Virtual.CalcParams { Room = (Room)doc.GetElement(new ElementId(2001)), Code = "011301" }));
+
+            Assert.Equal(new[] { "011301001001", "011301001001" }, crs.Select(c => c.ProjCode));
+        }
+
+        [Fact]
+        public void CalcConfigs_PassOverCommentsInTheFile()
+        {
+            string configPath = GlobalSet.ConfigPath;
+            GlobalSet.ConfigPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(GlobalSet.ConfigPath);
+            File.WriteAllText(Path.Combine(GlobalSet.ConfigPath, "DecorationCalc.xml"),
+                "<DecorationCalc><Ceiling><!-- 面积 --><item type='面积' method='CalcArea' code='011301' /></Ceiling></DecorationCalc>");
+            try
+            {
+                Assert.Equal("CalcArea", Assert.Single(Virtual.CalcConfig.ReadCalcConfigs("Ceiling")).Method);
+                Assert.Equal("CalcArea", Assert.Single(Deco.CalcConfig.ReadCalcConfigs("Ceiling")).Method);
+            }
+            finally
+            {
+                Directory.Delete(GlobalSet.ConfigPath, true);
+                GlobalSet.ConfigPath = configPath;
+            }
         }
 
         [Theory]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
@@ -17,7 +18,8 @@ namespace PelvaRex.Tests
         [InlineData("length", 10 * 0.3048)]
         [InlineData("area", 10 * 0.09290304)]
         [InlineData("volumn", 30 * 0.028316846592)]
-        [InlineData("ton", 30 * 0.028316846592 * 0.00785)]
+        [InlineData("ton", 30 * 0.028316846592 * 7.85)]
+        [InlineData("kilogram", 30 * 0.028316846592 * 7850)]
         public void ExtractQuantity_ConvertsToMetric(string keyword, double expected)
         {
             // A 10 ft wall, 1 ft thick and 3 ft high, whose 体积 parameter reads 0: the volume
@@ -63,6 +65,9 @@ namespace PelvaRex.Tests
             Assert.Equal("1.砼强度等级:商品混凝土C30；\n2.部位:\n3.备注。", result.Features);
             Assert.Equal(3 * 0.3048, result.Elevation, 9);
             Assert.Equal("1F", result.LevelName);
+            // A project without grades gets none, not the last project's.
+            CalcFeatures.LoadMaterialDef(Guid.NewGuid().ToString("N") + ".rvt");
+            Assert.Equal("", CalcFeatures.GetConcreteProperty(doc.GetElement(new ElementId(11))));
         }
 
         [Fact]

@@ -4,7 +4,11 @@ using System.IO;
 using System.Linq;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
+using PelvaRex.App.Cost.Quantity.Calc;
+using PelvaRex.App.Cost.Quantity.Map;
 using PelvaRex.App.Cost.Quantity.Report;
+using PelvaRex.App.Cost.Quantity.Report.AZ;
+using PelvaRex.App.Cost.Quantity.Report.TJ;
 using Xunit;
 
 namespace PelvaRex.Tests
@@ -123,6 +127,22 @@ namespace PelvaRex.Tests
             }
         }
 
+        [Theory]
+        [InlineData(typeof(ImplGenAz), "国标安装成本测算清单表", "1")]
+        [InlineData(typeof(ImplGenAz_ByLevel), "国标安装成本测算清单表", "1")]
+        [InlineData(typeof(ImplGenTj), "国标土建成本测算清单表", "2")]
+        [InlineData(typeof(ImplGenTj_ByLevel), "国标土建成本测算清单表", "2")]
+        public void Generators_KeepItemsWithoutFeaturesApart(Type generator, string sheetName, string num)
+        {
+            // Two items of one template row under other names, neither with features.
+            var crs = new[] { "甲", "乙" }.Select((name, i) => new CalcResult { Num = num, ProjCode = "C", ProjName = name, Quantity = i + 1, MapResult = new MapResult(), LevelName = "1F" }).ToList();
+            ISheet sheet = Workbook.GetWorkbook(Path.Combine(GlobalSet.ConfigPath, "输出模板", "国标清单输出模板.xlsx")).GetSheet(sheetName);
+
+            ((Generate)Activator.CreateInstance(generator, Path.Combine(GlobalSet.ConfigPath, "算量模板", "国标清单算量模板.xlsx"), sheet)).Run(crs);
+
+            Assert.Equal(new[] { "1", "2" }, Enumerable.Range(2, sheet.LastRowNum - 1).Select(i => sheet.GetRow(i)?.GetCell(8)?.ToString()).Where(q => !string.IsNullOrEmpty(q)).OrderBy(q => q));
+        }
+
         [Fact]
         public void OptimizeTable_DropsTypeHeadingsWithoutItems()
         {
@@ -160,6 +180,8 @@ namespace PelvaRex.Tests
             Generic.SetStyle(sheet);
 
             Assert.Equal("1F", sheet.GetRow(0).GetCell(0).StringCellValue);
+            Assert.Equal(9, sheet.GetRow(0).GetCell(0).CellStyle.GetFont(sheet.Workbook).FontHeightInPoints);
+            Assert.Equal(9, sheet.GetRow(1).GetCell(0).CellStyle.GetFont(sheet.Workbook).FontHeightInPoints);
             Assert.Equal(HorizontalAlignment.Left, sheet.GetRow(0).GetCell(1).CellStyle.Alignment);
             Assert.Equal("给排水", sheet.GetRow(1).GetCell(0).StringCellValue);
             Assert.Equal(HorizontalAlignment.Center, sheet.GetRow(1).GetCell(1).CellStyle.Alignment);

@@ -120,6 +120,22 @@ namespace PelvaRex.Tests
         }
 
         /// <summary>
+        /// 收到 0x610 后再等半秒，看该次运行是否还有阶段消息
+        /// </summary>
+        private static Func<List<int>, bool> StoppedAndSettled()
+        {
+            var after = new Stopwatch();
+            return received =>
+            {
+                if (received.Contains(0x610))
+                {
+                    after.Start();
+                }
+                return after.ElapsedMilliseconds > 500;
+            };
+        }
+
+        /// <summary>
         /// 工作表各行的单元格文本
         /// </summary>
         private static List<string[]> Rows(string path, string sheetName)
@@ -265,13 +281,13 @@ namespace PelvaRex.Tests
             {
                 WithConfig("<QuantityTemplate>国标清单算量模板.xlsx</QuantityTemplate>", "<QuantityTemplate>缺少的模板.xlsx</QuantityTemplate>", () =>
                 {
-                    // 0x610 之后该次运行的 0x600 被忽略
+                    // 读模板失败只发 0x610，不再进入下一阶段
                     List<int> msgs = Analyse(true, form =>
                     {
                         Assert.Equal("已停止", form.lblPrompt.Text);
                         Assert.True(form.btnStart.Enabled);
-                    }, received => received.Contains(0x600));
-                    Assert.Equal(new[] { 0x610, 0x600 }, msgs);
+                    }, StoppedAndSettled());
+                    Assert.Equal(new[] { 0x610 }, msgs);
                 });
             }
             finally
@@ -279,6 +295,18 @@ namespace PelvaRex.Tests
                 Console.SetOut(stdout);
             }
             Assert.Contains("提示: read template fail", output.ToString());
+        }
+
+        [Fact]
+        public void FailedCalc_StopsTheRunWithoutAReport()
+        {
+            // 没有 SpecialType 节点，第一个构件就算不了
+            WithConfig("SpecialType>", "NoSpecialType>", () =>
+            {
+                List<int> msgs = Analyse(true, form => Assert.Equal("已停止", form.lblPrompt.Text), StoppedAndSettled());
+                Assert.Equal(new[] { 0x600, 0x601, 0x500, 0x610 }, msgs.Take(4));
+                Assert.DoesNotContain(0x602, msgs);
+            });
         }
 
         [Fact]

@@ -74,9 +74,9 @@ namespace PelvaRex.App.Cost
             {
                 ret.Level = floorName;
                 var sql = "select * from MaterialDef where proj_id = @projId";
-                var cmd = new SQLiteCommand(sql, conn);
+                using var cmd = new SQLiteCommand(sql, conn);
                 cmd.Parameters.AddWithValue("@projId", projId);
-                var reader = cmd.ExecuteReader();
+                using var reader = cmd.ExecuteReader();
                 // Rows are checked in reader order and the first row that matches both a component
                 // name and the floor wins; later rows are ignored.
                 while (reader.Read())
@@ -112,7 +112,8 @@ namespace PelvaRex.App.Cost
             finally
             {
                 // Closing the connection does not end an unfinished read, which would keep the database
-                // locked against writes, so the early return inside the loop closes the reader first.
+                // locked against writes, so the reader and command are disposed when the try ends and
+                // the early return inside the loop closes the reader first.
                 conn.Close();
             }
         }

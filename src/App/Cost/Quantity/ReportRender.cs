@@ -89,7 +89,7 @@ namespace PelvaRex.App.Cost.Quantity
                 // Column count comes only from the first row; when row 0 is absent the grid keeps
                 // its loaded column count.
                 if (sheet.GetRow(0) != null)
-                    workSheet.SetCols(sheet.GetRow(0).LastCellNum + 1);
+                    workSheet.SetCols(sheet.GetRow(0).LastCellNum);
 
                 // Borders cover the whole resized grid, including empty cells beyond the data.
                 workSheet.SetRangeBorders(new RangePosition(0, 0, workSheet.Rows, workSheet.Columns), BorderPositions.All, new RangeBorderStyle() { Color = SolidColor.Black, Style = BorderLineStyle.Solid });

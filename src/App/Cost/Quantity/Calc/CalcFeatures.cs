@@ -71,8 +71,8 @@ namespace PelvaRex.App.Cost.Quantity.Calc
             int proj_id = SqliteHelp.GetRvtProjId(docName);
             string module_sy = Path.Combine(GlobalSet.ModulePath, "sy_bim.db");
             SQLiteConnection cn = new SQLiteConnection("Data Source=" + module_sy + ";Version=3;");
-            SQLiteCommand cmd;
-            SQLiteDataReader rd;
+            SQLiteCommand cmd = null;
+            SQLiteDataReader rd = null;
             try
             {
                 cn.Open();
@@ -82,11 +82,11 @@ namespace PelvaRex.App.Cost.Quantity.Calc
                 sql = (string.Format(sql, proj_id));   //根据项目ID获取MaterialDef的数据
                 cmd = new SQLiteCommand(sql, cn);
                 rd = cmd.ExecuteReader();
-                // With no rows DtMaterialDef is left as it was, so a project without grades keeps
-                // the table of any earlier project that had rows.
+                // A new table on each call, so a project without grades gets an empty one and not the
+                // table of an earlier project.
+                DtMaterialDef = new DataTable();
                 if (rd.HasRows)
                 {
-                    DtMaterialDef = new DataTable();
                     DtMaterialDef.Load(rd);
                 }
             }
@@ -97,7 +97,9 @@ namespace PelvaRex.App.Cost.Quantity.Calc
             finally
             {
                 // Closing here also runs when Open or the query throws; the reader and command are
-                // not disposed.
+                // disposed first, so no statement keeps the database open.
+                rd?.Dispose();
+                cmd?.Dispose();
                 cn.Close();
             }
         }

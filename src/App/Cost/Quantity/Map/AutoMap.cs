@@ -58,7 +58,7 @@ namespace PelvaRex.App.Cost.Quantity.Map
                 //去前后空格
                 code = code.Trim();
                 //如果构件分类编码是两个及以上则建模按分号分割然后算量后合并总模型
-                string[] codes = code.Split(';');
+                string[] codes = code.Split(';').Select(c => c.Trim()).ToArray();
                 foreach (string inCode in codes)
                 {
                     if (string.IsNullOrEmpty(inCode))

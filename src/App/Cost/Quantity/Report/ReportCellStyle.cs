@@ -21,9 +21,8 @@ namespace PelvaRex.App.Cost.Quantity.Report
             IFont font = sheet.Workbook.CreateFont();
             // 设置单元格字体
             font.FontName = "宋体";
-            // FontHeight is in twentieths of a point, so 9 is far below one point;
-            // FontHeightInPoints would take the size in points.
-            font.FontHeight = 9;
+            // 9 points; FontHeight would take twentieths of a point.
+            font.FontHeightInPoints = 9;
             font.Boldweight = (short)FontBoldWeight.Bold;
             // 创建单元格样式
             ICellStyle styleRoom = sheet.Workbook.CreateCellStyle();
@@ -47,8 +46,7 @@ namespace PelvaRex.App.Cost.Quantity.Report
             IFont font = sheet.Workbook.CreateFont();
             // 设置单元格字体
             font.FontName = "宋体";
-            // FontHeight is in twentieths of a point, so 9 gives a tiny font.
-            font.FontHeight = 9;
+            font.FontHeightInPoints = 9;
             font.Boldweight = (short)FontBoldWeight.Bold;
             // 创建单元格样式
             ICellStyle styleGrid = sheet.Workbook.CreateCellStyle();

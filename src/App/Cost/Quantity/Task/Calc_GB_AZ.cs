@@ -15,7 +15,8 @@ namespace PelvaRex.App.Cost.Quantity.Task
     /// Drives four background stages, each started by the form. Run reads the template,
     /// GetRevitInstance collects elements, Calc computes results and GenerateReport writes the
     /// spreadsheet. Calc needs both Elements and DtTemplate from the earlier stages. Each stage's
-    /// completed handler posts its own message to the form, and errors post 0x610.
+    /// completed handler posts its own message to the form; a stage that fails posts 0x610 and
+    /// marks itself cancelled, so its completed handler starts no further stage.
     /// </summary>
     internal class Calc_GB_AZ : ITask
     {
@@ -88,6 +89,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
             {
                 Common.ShowExceptionMsg(exception.Message);
                 Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
+                e.Cancel = true;
             }
         }
 
@@ -95,7 +97,10 @@ namespace PelvaRex.App.Cost.Quantity.Task
         {
             try
             {
-                Win32Api.PostMessage(this.InvokeForm.Handle, 0x600, 0, 0);
+                if (!e.Cancelled)
+                {
+                    Win32Api.PostMessage(this.InvokeForm.Handle, 0x600, 0, 0);
+                }
             }
             catch (Exception exception)
             {
@@ -124,6 +129,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
             {
                 Common.ShowExceptionMsg(exception.Message);
                 Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
+                e.Cancel = true;
             }
         }
 
@@ -131,7 +137,10 @@ namespace PelvaRex.App.Cost.Quantity.Task
         {
             try
             {
-                Win32Api.PostMessage(this.InvokeForm.Handle, 0x601, 0, 0);
+                if (!e.Cancelled)
+                {
+                    Win32Api.PostMessage(this.InvokeForm.Handle, 0x601, 0, 0);
+                }
             }
             catch (Exception exception)
             {
@@ -164,7 +173,8 @@ namespace PelvaRex.App.Cost.Quantity.Task
                 // Maximum is the element count and the reported progress is the 1-based index, so
                 // the bar hits Maximum on the last element. For 200 elements it goes 1, 2, … 200.
                 // ReportProgress here carries a count, not a percentage.
-                this.InvokeForm.progressBar1.Maximum = this.Elements.Count;
+                // The bar belongs to the form's thread, so its maximum is set there.
+                this.InvokeForm.Invoke(new Action(() => this.InvokeForm.progressBar1.Maximum = this.Elements.Count));
                 for (int i = 0; i < this.Elements.Count; i++)
                 {
                     // Cancellation is checked before each element. Results from elements already
@@ -194,6 +204,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
             {
                 Common.ShowExceptionMsg(exception.Message);
                 Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
+                e.Cancel = true;
             }
         }
 
@@ -213,7 +224,8 @@ namespace PelvaRex.App.Cost.Quantity.Task
         {
             try
             {
-                // A cancelled calculation posts 0x610, the same message the error paths send.
+                // A cancelled calculation posts 0x610, the same message the error paths send (a
+                // failed one has sent it already).
                 if (e.Cancelled)
                 {
                     Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
@@ -300,6 +312,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
             {
                 Common.ShowExceptionMsg(exception.Message);
                 Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
+                e.Cancel = true;
             }
             finally
             {
@@ -317,7 +330,10 @@ namespace PelvaRex.App.Cost.Quantity.Task
         {
             try
             {
-                Win32Api.PostMessage(this.InvokeForm.Handle, 0x603, 0, 0);
+                if (!e.Cancelled)
+                {
+                    Win32Api.PostMessage(this.InvokeForm.Handle, 0x603, 0, 0);
+                }
             }
             catch (Exception exception)
             {

@@ -16,7 +16,8 @@ namespace PelvaRex.App.Cost.Quantity.Task
     /// Drives four background stages, each started by the form. Run reads the template,
     /// GetRevitInstance collects elements, Calc computes results and GenerateReport writes the
     /// spreadsheet. Calc needs both Elements and DtTemplate from the earlier stages. Each stage's
-    /// completed handler posts its own message to the form, and errors post 0x610.
+    /// completed handler posts its own message to the form; a stage that fails posts 0x610 and
+    /// marks itself cancelled, so its completed handler starts no further stage.
     /// </summary>
     internal class Calc_GB_TJ : ITask
     {
@@ -89,6 +90,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
             {
                 Common.ShowExceptionMsg(exception.Message);
                 Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
+                e.Cancel = true;
             }
         }
 
@@ -96,7 +98,10 @@ namespace PelvaRex.App.Cost.Quantity.Task
         {
             try
             {
-                Win32Api.PostMessage(this.InvokeForm.Handle, 0x600, 0, 0);
+                if (!e.Cancelled)
+                {
+                    Win32Api.PostMessage(this.InvokeForm.Handle, 0x600, 0, 0);
+                }
             }
             catch (Exception exception)
             {
@@ -125,6 +130,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
             {
                 Common.ShowExceptionMsg(exception.Message);
                 Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
+                e.Cancel = true;
             }
         }
 
@@ -132,7 +138,10 @@ namespace PelvaRex.App.Cost.Quantity.Task
         {
             try
             {
-                Win32Api.PostMessage(this.InvokeForm.Handle, 0x601, 0, 0);
+                if (!e.Cancelled)
+                {
+                    Win32Api.PostMessage(this.InvokeForm.Handle, 0x601, 0, 0);
+                }
             }
             catch (Exception exception)
             {
@@ -165,7 +174,8 @@ namespace PelvaRex.App.Cost.Quantity.Task
                 // Maximum is the element count and the reported progress is the 1-based index, so
                 // the bar hits Maximum on the last element. For 200 elements it goes 1, 2, … 200.
                 // ReportProgress here carries a count, not a percentage.
-                this.InvokeForm.progressBar1.Maximum = this.Elements.Count;
+                // The bar belongs to the form's thread, so its maximum is set there.
+                this.InvokeForm.Invoke(new Action(() => this.InvokeForm.progressBar1.Maximum = this.Elements.Count));
                 for (int i = 0; i < this.Elements.Count; i++)
                 {
                     // Cancellation is checked before each element. Results from elements already
@@ -195,6 +205,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
             {
                 Common.ShowExceptionMsg(exception.Message);
                 Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
+                e.Cancel = true;
             }
         }
 
@@ -214,7 +225,8 @@ namespace PelvaRex.App.Cost.Quantity.Task
         {
             try
             {
-                // A cancelled calculation posts 0x610, the same message the error paths send.
+                // A cancelled calculation posts 0x610, the same message the error paths send (a
+                // failed one has sent it already).
                 if (e.Cancelled)
                 {
                     Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
@@ -301,6 +313,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
             {
                 Common.ShowExceptionMsg(exception.Message);
                 Win32Api.PostMessage(this.InvokeForm.Handle, 0x610, 0, 0);
+                e.Cancel = true;
             }
             finally
             {
@@ -318,7 +331,10 @@ namespace PelvaRex.App.Cost.Quantity.Task
         {
             try
             {
-                Win32Api.PostMessage(this.InvokeForm.Handle, 0x603, 0, 0);
+                if (!e.Cancelled)
+                {
+                    Win32Api.PostMessage(this.InvokeForm.Handle, 0x603, 0, 0);
+                }
             }
             catch (Exception exception)
             {

@@ -16,10 +16,10 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
     internal class BaseCalc
     {
         /// <summary>
-        /// Template shared by every calculator instance; each constructor call replaces it, so the
-        /// last constructed calculator's table is the one all lookups use.
+        /// Template of this calculator, given to its constructor; each calculator looks its codes
+        /// up in its own table.
         /// </summary>
-        protected static DataTable DtTemplate { get; set; }
+        protected DataTable DtTemplate { get; set; }
 
         /// <summary>
         /// 钢丝重量参考表（直径 -> 单位重量）

@@ -54,7 +54,8 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
             xmlDoc.Load(xmlPath);
             // A missing place node makes calcNode null, and the loop then throws.
             XmlNode calcNode = xmlDoc.SelectSingleNode("DecorationCalc/" + place);
-            foreach (XmlNode nodeItem in calcNode.ChildNodes)
+            // Elements only: a comment or text node has no attributes.
+            foreach (XmlNode nodeItem in calcNode.SelectNodes("*"))
             {
                 CalcConfig config = new CalcConfig();
                 XmlAttribute xa = nodeItem.Attributes["type"];

@@ -67,7 +67,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
  
                 //表名
                 calcResult.RoomName = string.Empty;
-                calcResult.MapTableName = BaseCalc.DtTemplate.TableName;
+                calcResult.MapTableName = DtTemplate.TableName;
                 calcResult.Unit = drItem[11].ToString();
 
             

@@ -251,8 +251,8 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
             {
                 //暂时统一以钢铁密度
                 double value = GetVolume(el);
-                // Cubic metres times 0.00785 gives tonnes at steel density, so 2 m³ gives 0.0157.
-                value *= 0.00785;
+                // Cubic metres times 7.85 gives tonnes at steel density, so 2 m³ gives 15.7.
+                value *= 7.85;
 
                 return value;
             }
@@ -267,8 +267,8 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
             {
                 //暂时统一以钢铁密度
                 double value = GetVolume(el);
-                // The same tonne figure is scaled by 1000, so 2 m³ gives 15.7 kg.
-                value *= 0.00785;
+                // The same tonne figure is scaled by 1000, so 2 m³ gives 15700 kg.
+                value *= 7.85;
 
                 //KiloGram 与Ton换算
                 value *= 1000;

@@ -11,13 +11,13 @@ using System.Xml;
 namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
 {
     /// <summary>
-    /// Shared base for the room finish calculators. Template table, code lists and steel reference
-    /// are static, so every instance and subclass sees the same values.
+    /// Shared base for the room finish calculators. The code lists and steel reference are static,
+    /// so every instance and subclass sees the same values; the template table is each one's own.
     /// </summary>
     class BaseCalc
     {
         // 根据模板表获取明细子目
-        protected static DataTable DtTemplate { get; set; }
+        protected DataTable DtTemplate { get; set; }
         // 钢丝网重量参照表
         protected static Dictionary<double, double> SteelWeightReference { get; set; }
         // 属性修正项目
@@ -43,8 +43,6 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
 
         public BaseCalc(DataTable dtTemplate)
         {
-            // Assigns a static property, so constructing any calculator replaces the template for
-            // all calculators, including ones built earlier.
             DtTemplate = dtTemplate;
         }
 

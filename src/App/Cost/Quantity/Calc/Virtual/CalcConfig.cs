@@ -31,7 +31,8 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             var configDoc = new XmlDocument();
             configDoc.Load(configFile);
             var configNode = configDoc.SelectSingleNode("DecorationCalc/" + place);
-            foreach (XmlNode node in configNode.ChildNodes)
+            // Elements only: a comment or text node has no attributes.
+            foreach (XmlNode node in configNode.SelectNodes("*"))
             {
                 CalcConfig cfg = new CalcConfig();
                 var atr = node.Attributes["type"];

@@ -116,9 +116,8 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 cr.ProjName = curRow[2].ToString();
                 cr.Code = param.Code;
                 cr.El = param.Room;
-                // Here the room name goes into Name, and RoomName is left unset, unlike every
-                // other calculator.
-                cr.Name = param.Room.Name;
+                cr.Name = string.Empty;
+                cr.RoomName = param.Room.Name;
                 cr.MapTableName = DtTemplate.TableName;
                 cr.Unit = curRow[11].ToString();
                 cr.Quantity = (param.RoomGroundArea + param.RoomPerimeter * param.GeoProperty / 304.8) * 0.09290304;

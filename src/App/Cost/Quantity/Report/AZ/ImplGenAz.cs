@@ -171,7 +171,8 @@ namespace PelvaRex.App.Cost.Quantity.Report.AZ
                     fStr = null;
                 }
                 // 如果项目特征相同，则合并工程量到上一个最终行
-                if (fStr == q.Features)
+                // Missing features count as empty, so they never match the null that a reset leaves.
+                if (fStr == (q.Features ?? string.Empty))
                 {
                     // Quantities of adjacent items with equal features are added into one row. Two
                     // items of 1.5 and 2.25 give a single row of 3.75, and num is not advanced.
@@ -190,7 +191,7 @@ namespace PelvaRex.App.Cost.Quantity.Report.AZ
                 lastIpRow[7] = q.Unit;
                 lastIpRow[8] = q.Quantity;
                 dt.Rows.Add(lastIpRow);
-                fStr = q.Features;
+                fStr = q.Features ?? string.Empty;
                 num++;
             }
         }

@@ -181,7 +181,8 @@ namespace PelvaRex.App.Cost.Quantity.Report.AZ
                     fStr = null;
                 }
                 // 如果项目特征相同，则合并工程量到上一个最终行
-                if (fStr == q.Features)
+                // Missing features count as empty, so they never match the null that a reset leaves.
+                if (fStr == (q.Features ?? string.Empty))
                 {
                     // Adjacent items with equal features are summed into the previous row, e.g.
                     // 1.5 + 2.25 gives 3.75.
@@ -200,7 +201,7 @@ namespace PelvaRex.App.Cost.Quantity.Report.AZ
                 lastIpRow[7] = q.Unit;
                 lastIpRow[8] = q.Quantity;
                 dt.Rows.Add(lastIpRow);
-                fStr = q.Features;
+                fStr = q.Features ?? string.Empty;
                 num++;
             }
         }

@@ -176,7 +176,8 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
                 {
                     tempProjName = item.ProjName; tempFeatures = null;
                 }
-                if (tempFeatures == item.Features)
+                // Missing features count as empty, so they never match the null that a reset leaves.
+                if (tempFeatures == (item.Features ?? string.Empty))
                 {
                     // Same code, name and features as the previous row within this storey and
                     // category: the quantity is added to it.
@@ -197,7 +198,7 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
                     newRow[7] = item.Unit;
                     newRow[8] = item.Quantity;
                     dt.Rows.Add(newRow);
-                    tempFeatures = item.Features;
+                    tempFeatures = item.Features ?? string.Empty;
                     num++;
                 }
             }
