@@ -37,13 +37,13 @@ namespace PelvaRex
 
             if (workbook == null)
             {
-                GuidFile.DelectGuidFile(copyFile);
+                GuidFile.DeleteGuidFile(copyFile);
                 return null;
             }
 
             // The copy can be deleted here because the workbook has already been read fully into
             // memory.
-            GuidFile.DelectGuidFile(copyFile);
+            GuidFile.DeleteGuidFile(copyFile);
 
             ISheet sheet = workbook.GetSheet(sheetName);
 
@@ -142,11 +142,11 @@ namespace PelvaRex
 
             if (workbook == null)
             {
-                GuidFile.DelectGuidFile(copyFile);
+                GuidFile.DeleteGuidFile(copyFile);
                 return null;
             }
 
-            GuidFile.DelectGuidFile(copyFile);
+            GuidFile.DeleteGuidFile(copyFile);
 
             for (int sheetIdx = 0; sheetIdx < workbook.NumberOfSheets; sheetIdx++)
             {
@@ -362,7 +362,7 @@ namespace PelvaRex
                 return copyFile;
             }
 
-            public static bool DelectGuidFile(string file)
+            public static bool DeleteGuidFile(string file)
             {
                 if (string.IsNullOrEmpty(file))
                     return false;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PelvaRex.Tests
 {
-    // MaterialAttrFormExternalHander.Execute is not tested: it reaches the control through the WPF
+    // MaterialAttrFormExternalHandler.Execute is not tested: it reaches the control through the WPF
     // page MaterialAttrForm.materialAttrForm, and WPF does not run here.
     public class MaterialAttrTests
     {

@@ -22,21 +22,21 @@ namespace PelvaRex.RevitTools.Member
             if (wall == null) return;
 
             Wall = wall;
-            CalcBeamParameter();
+            CalcWallParameter();
         }
 
         // 方法
-        private void CalcBeamParameter() //计算墙的参数
+        private void CalcWallParameter() //计算墙的参数
         {
             // Curved walls have an Arc location, fail the Line cast, and keep all values at 0.
             if (Wall == null) return;
 
-            Line beamCurve = (Wall.Location as LocationCurve)?.Curve as Line;
-            if (beamCurve == null) return;
+            Line wallCurve = (Wall.Location as LocationCurve)?.Curve as Line;
+            if (wallCurve == null) return;
 
-            Length = beamCurve.Length; //标准长度
+            Length = wallCurve.Length; //标准长度
 
-            XYZ direction = beamCurve.Direction; //墙方向
+            XYZ direction = wallCurve.Direction; //墙方向
 
             // 获取求解体上所有的面
             var solids = SingleDoc._Geometry.GetSolids(Wall);

@@ -103,7 +103,7 @@ namespace PelvaRex.RevitTools.SingleDoc
         /// <param name="pName">要获取参数的名称</param>
         /// <param name="groupPriority">如果优先级比较高的参数组中能够获取到，优先从该参数组中获取值</param>
         /// <returns></returns>
-        public static double GetDoubleParmeter(Element el, string pName, List<BuiltInParameterGroup> groupPriority = null)
+        public static double GetDoubleParameter(Element el, string pName, List<BuiltInParameterGroup> groupPriority = null)
         {
             object oResult = GetParameter(el, pName, groupPriority);
             if (oResult == null)

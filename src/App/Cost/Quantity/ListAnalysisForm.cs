@@ -79,7 +79,7 @@ namespace PelvaRex.App.Cost.Quantity
         /// <summary>
         /// 每个阶段新建一个后台任务，并作为当前任务供取消使用
         /// </summary>
-        public BackgroundWorker CreateBackgorund()
+        public BackgroundWorker CreateBackground()
         {
             this.Bw = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
             return this.Bw;

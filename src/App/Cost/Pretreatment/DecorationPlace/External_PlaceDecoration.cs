@@ -51,9 +51,9 @@ namespace PelvaRex.App.Cost.Pretreatment.DecorationPlace
             }
         }
 
-        private string GetPlace(string dcocName, int practiceId)
+        private string GetPlace(string docName, int practiceId)
         {
-            var projId = SqliteHelp.GetRvtProjId(dcocName);
+            var projId = SqliteHelp.GetRvtProjId(docName);
             var dbPath = Path.Combine(GlobalSet.ModulePath, "sy_bim.db");
             var con = new SQLiteConnection("Data Source=" + dbPath + ";Version=3;");
             con.Open();

@@ -55,7 +55,7 @@ namespace PelvaRex.App.Cost.Pretreatment.MaterialSet
     /// <summary>
     /// 外部事件类，在执行完毕外部事件后触发
     /// </summary>
-    public class MaterialAttrFormExternalHander : IExternalEventHandler
+    public class MaterialAttrFormExternalHandler : IExternalEventHandler
     {
         public void Execute(UIApplication app)
         {
@@ -84,7 +84,7 @@ namespace PelvaRex.App.Cost.Pretreatment.MaterialSet
 
         public string GetName()
         {
-            return "MaterialAttrFormExternalHander";
+            return "MaterialAttrFormExternalHandler";
         }
     }
 }

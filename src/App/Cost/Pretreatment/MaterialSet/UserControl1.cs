@@ -17,7 +17,7 @@ namespace PelvaRex.App.Cost.Pretreatment.MaterialSet
         public UserControl1()
         {
             // 外部事件须在Revit的API上下文中创建（面板在OnStartup中注册）
-            externalEvent = ExternalEvent.Create(new MaterialAttrFormExternalHander());
+            externalEvent = ExternalEvent.Create(new MaterialAttrFormExternalHandler());
 
             table.Dock = DockStyle.Top;
             table.AutoSize = true;

@@ -69,8 +69,8 @@ namespace PelvaRex.App.Cost.Quantity.Calc
             // The grades are filtered by the project id looked up for this document name, so one
             // database serves many projects.
             int proj_id = SqliteHelp.GetRvtProjId(docName);
-            string module_sy = Path.Combine(GlobalSet.ModulePath, "sy_bim.db");
-            SQLiteConnection cn = new SQLiteConnection("Data Source=" + module_sy + ";Version=3;");
+            string dbPath = Path.Combine(GlobalSet.ModulePath, "sy_bim.db");
+            SQLiteConnection cn = new SQLiteConnection("Data Source=" + dbPath + ";Version=3;");
             SQLiteCommand cmd = null;
             SQLiteDataReader rd = null;
             try
@@ -185,7 +185,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc
         /// <summary>
         /// 根据自定义虚拟特征值生成特征描述
         /// </summary>
-        public static string GetFeatures(VirualFeature vf, string features)
+        public static string GetFeatures(VirtualFeature vf, string features)
         {
             if (String.IsNullOrEmpty(features)) return string.Empty;
             // A missing name or value returns empty for the whole template rather than a numbered
@@ -419,7 +419,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc
     /// <summary>
     /// 自定义虚拟特征值对象
     /// </summary>
-    class VirualFeature
+    class VirtualFeature
     {
         public string Name
         {

@@ -376,7 +376,7 @@ namespace PelvaRex.App.Cost.Quantity.Map
             {
                 return false;
             }
-            bool payall = false;
+            bool isPassall = false;
             try
             {
                 if (templateValue.Contains("$"))
@@ -387,7 +387,7 @@ namespace PelvaRex.App.Cost.Quantity.Map
                     // value of "250mm" but not "400mm". Spaces were removed above, so "$>= 200"
                     // reads the same as "$>=200".
                     string[] syntaxs = templateValue.Split('&');
-                    payall = true;
+                    isPassall = true;
                     foreach (string syntax in syntaxs)
                     {
                         // The two-character operators must be tested before "$>" and "$<", because
@@ -409,7 +409,7 @@ namespace PelvaRex.App.Cost.Quantity.Map
                             double y = double.Parse(revitValue);
                             if (!(y >= x))
                             {
-                                payall = false;
+                                isPassall = false;
                             }
                         }
                         else if (syntax.IndexOf("$<=") >= 0)
@@ -421,7 +421,7 @@ namespace PelvaRex.App.Cost.Quantity.Map
                             double y = double.Parse(revitValue);
                             if (!(y <= x))
                             {
-                                payall = false;
+                                isPassall = false;
                             }
                         }
                         else if (syntax.IndexOf("$>") >= 0)
@@ -433,7 +433,7 @@ namespace PelvaRex.App.Cost.Quantity.Map
                             double y = double.Parse(revitValue);
                             if (!(y > x))
                             {
-                                payall = false;
+                                isPassall = false;
                             }
                         }
                         else if (syntax.IndexOf("$<") >= 0)
@@ -445,7 +445,7 @@ namespace PelvaRex.App.Cost.Quantity.Map
                             double y = double.Parse(revitValue);
                             if (!(y < x))
                             {
-                                payall = false;
+                                isPassall = false;
                             }
                         }
                         else if (syntax.IndexOf("$=") >= 0)
@@ -457,34 +457,34 @@ namespace PelvaRex.App.Cost.Quantity.Map
                             double y = double.Parse(revitValue);
                             if (!(x == y))
                             {
-                                payall = false;
+                                isPassall = false;
                             }
                         }
                         else
                         {
                             // A clause that has a '$' but no known operator fails the whole rule,
                             // so a typo never matches by accident.
-                            payall = false;
+                            isPassall = false;
                         }
                     }
                 }
                 else if (Regex.IsMatch(templateValue, @"^\[.+\]$"))
                 {
                     Regex re = new Regex(@"(?i)(?<=\[)(.*)(?=\])");
-                    payall = revitValue.Contains(re.Match(templateValue).Value);
+                    isPassall = revitValue.Contains(re.Match(templateValue).Value);
                 }
                 else
                 {
                     // With no '$' and no brackets, the rule is an exact, case-sensitive string
                     // comparison with no trimming of the element value.
-                    payall = templateValue == revitValue;
+                    isPassall = templateValue == revitValue;
                 }
             }
             catch
             {
-                payall = false;
+                isPassall = false;
             }
-            return payall;
+            return isPassall;
         }
         private MapResult CreateUnsuccessfulItem(Element el, string code, string errPrompt)
         {

@@ -68,7 +68,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
                 throw new Exception("templatePath is null");
             }
             this.TemplatePath = templatePath;
-            this.Bw = this.InvokeForm.CreateBackgorund();
+            this.Bw = this.InvokeForm.CreateBackground();
             this.Bw.DoWork += new DoWorkEventHandler(this.Run_DoWork);
             this.Bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.Run_RunWorkerCompleted);
             this.Bw.RunWorkerAsync();
@@ -113,7 +113,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
         public void GetRevitInstance()
         {
             this.IsCanCancel = false;
-            this.Bw = this.InvokeForm.CreateBackgorund();
+            this.Bw = this.InvokeForm.CreateBackground();
             this.Bw.DoWork += new DoWorkEventHandler(this.GetRevitInstance_DoWork);
             this.Bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.GetRevitInstance_RunWorkerCompleted);
             this.Bw.RunWorkerAsync();
@@ -153,7 +153,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
         public void Calc()
         {
             this.IsCanCancel = true;
-            this.Bw = this.InvokeForm.CreateBackgorund();
+            this.Bw = this.InvokeForm.CreateBackground();
             this.Bw.DoWork += new DoWorkEventHandler(this.Calc_DoWork);
             this.Bw.ProgressChanged += new ProgressChangedEventHandler(this.Calc_ProgressChanged);
             this.Bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.Calc_RunWorkerCompleted);
@@ -247,7 +247,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
         {
             this.IsCanCancel = false;
             // Uses a local worker, so Bw keeps referring to the worker from the previous stage.
-            BackgroundWorker worker = this.InvokeForm.CreateBackgorund();
+            BackgroundWorker worker = this.InvokeForm.CreateBackground();
             worker.DoWork += new DoWorkEventHandler(this.GenerateReport_DoWork);
             worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.GenerateReport_RunWorkerCompleted);
             worker.RunWorkerAsync();
@@ -255,7 +255,7 @@ namespace PelvaRex.App.Cost.Quantity.Task
 
         public void GenerateReport_DoWork(object sender, DoWorkEventArgs e)
         {
-            string str = null;
+            string tempFile = null;
             try
             {
                 // When CalcResults is null, nothing is written, but the completed handler still
@@ -266,15 +266,15 @@ namespace PelvaRex.App.Cost.Quantity.Task
                     LevelQuantityReport.Create(this.CalcResults, this.InvokeForm.UiDoc.Document.PathName);
                     string tempPath = Path.Combine(GlobalSet.ConfigPath, @"Temp");
                     Directory.CreateDirectory(tempPath);
-                    str = Path.Combine(tempPath, "tempQuantity.xlsx");
+                    tempFile = Path.Combine(tempPath, "tempQuantity.xlsx");
                     string quantityTemplateName = Common.GetXmlNodeInnerText(Path.Combine(GlobalSet.ConfigPath, "config.xml"), @"Config/QuantityTemplate");
                     string quantityTemplatePath = Path.Combine(GlobalSet.ConfigPath, "算量模板", quantityTemplateName);
                     string exportTemplateName = CalcSet.GetOutPutTemplate(quantityTemplateName);
                     // The output template is copied over a fixed temp file on every run (overwrite
                     // true). This keeps the file in 输出模板 from ever being written to by the
                     // workbook edits.
-                    File.Copy(Path.Combine(GlobalSet.ConfigPath, "输出模板", exportTemplateName), str, true);
-                    NPOI.SS.UserModel.IWorkbook workBook = Workbook.GetWorkbook(str);
+                    File.Copy(Path.Combine(GlobalSet.ConfigPath, "输出模板", exportTemplateName), tempFile, true);
+                    NPOI.SS.UserModel.IWorkbook workBook = Workbook.GetWorkbook(tempFile);
                     // bool.Parse throws unless the node text is "True" or "False"
                     // (case-insensitive). That exception lands in the catch below.
                     bool isCalcByLevel = bool.Parse(Common.GetXmlNodeInnerText(Path.Combine(GlobalSet.ConfigPath, "config.xml"), @"Config/IsCalcByLevel"));
@@ -317,12 +317,12 @@ namespace PelvaRex.App.Cost.Quantity.Task
             }
             finally
             {
-                // The temp workbook is deleted whether generation succeeded or failed. str stays
+                // The temp workbook is deleted whether generation succeeded or failed. tempFile stays
                 // null until the temp path is built, so a failure before that point skips the
                 // delete.
-                if ((str != null) && File.Exists(str))
+                if ((tempFile != null) && File.Exists(tempFile))
                 {
-                    File.Delete(str);
+                    File.Delete(tempFile);
                 }
             }
         }

@@ -109,11 +109,11 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.Load(xmlPath);
 
-            XmlNode recordNdoe = xmlDoc.SelectSingleNode("ListIncreaseItems/Mortar");
+            XmlNode recordNode = xmlDoc.SelectSingleNode("ListIncreaseItems/Mortar");
 
             // Codes are split on commas without trimming, so spaces around a code in the XML stop
             // it from matching an element code exactly.
-            MortarCodes = recordNdoe.InnerText.Split(new string[] { "," }, StringSplitOptions.None).ToList();
+            MortarCodes = recordNode.InnerText.Split(new string[] { "," }, StringSplitOptions.None).ToList();
         }
 
         /// <summary>
@@ -128,9 +128,9 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.Load(xmlPath);
 
-            XmlNode recordNdoe = xmlDoc.SelectSingleNode("ListIncreaseItems/Putty");
+            XmlNode recordNode = xmlDoc.SelectSingleNode("ListIncreaseItems/Putty");
 
-            PuttyCodes = recordNdoe.InnerText.Split(new string[] { "," }, StringSplitOptions.None).ToList();
+            PuttyCodes = recordNode.InnerText.Split(new string[] { "," }, StringSplitOptions.None).ToList();
         }
 
         /// <summary>
@@ -145,9 +145,9 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.Load(xmlPath);
 
-            XmlNode recordNdoe = xmlDoc.SelectSingleNode("ListIncreaseItems/PaintLatex");
+            XmlNode recordNode = xmlDoc.SelectSingleNode("ListIncreaseItems/PaintLatex");
 
-            PaintLatexCodes = recordNdoe.InnerText.Split(new string[] { "," }, StringSplitOptions.None).ToList();
+            PaintLatexCodes = recordNode.InnerText.Split(new string[] { "," }, StringSplitOptions.None).ToList();
         }
 
         /// <summary>
@@ -162,9 +162,9 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.Load(xmlPath);
 
-            XmlNode recordNdoe = xmlDoc.SelectSingleNode("ListIncreaseItems/FineStone");
+            XmlNode recordNode = xmlDoc.SelectSingleNode("ListIncreaseItems/FineStone");
             
-            FineStoneCodes = recordNdoe.InnerText.Split(new string[] { "," }, StringSplitOptions.None).ToList();
+            FineStoneCodes = recordNode.InnerText.Split(new string[] { "," }, StringSplitOptions.None).ToList();
         }
 
         /// <summary>

@@ -132,7 +132,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
             {
                 // The length parameter is read only from the geometry group, so a length stored
                 // elsewhere is missed and reads as 0.
-                double value = PelvaRex.RevitTools.SingleDoc._Parameter.GetDoubleParmeter(el, "长度",new List<BuiltInParameterGroup>() { BuiltInParameterGroup.PG_GEOMETRY });
+                double value = PelvaRex.RevitTools.SingleDoc._Parameter.GetDoubleParameter(el, "长度",new List<BuiltInParameterGroup>() { BuiltInParameterGroup.PG_GEOMETRY });
 
                 //Feet换算为米 这里进行了换算（所有几何计算换算）
                 value *= 0.3048;
@@ -148,7 +148,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
             else
             {
                 // 0.09290304 is 0.3048 squared, so 100 sq ft becomes 9.290304 m².
-                double value = PelvaRex.RevitTools.SingleDoc._Parameter.GetDoubleParmeter(el, "面积",new List<BuiltInParameterGroup>() { BuiltInParameterGroup.PG_GEOMETRY });
+                double value = PelvaRex.RevitTools.SingleDoc._Parameter.GetDoubleParameter(el, "面积",new List<BuiltInParameterGroup>() { BuiltInParameterGroup.PG_GEOMETRY });
 
                 //Feet换算为米 这里进行了换算（所有几何计算换算）
                 value *=  0.09290304;
@@ -163,7 +163,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
                 return 0;            
             else
             {
-                double value = PelvaRex.RevitTools.SingleDoc._Parameter.GetDoubleParmeter(el, "体积",new List<BuiltInParameterGroup>() { BuiltInParameterGroup.PG_GEOMETRY });
+                double value = PelvaRex.RevitTools.SingleDoc._Parameter.GetDoubleParameter(el, "体积",new List<BuiltInParameterGroup>() { BuiltInParameterGroup.PG_GEOMETRY });
 
                 // Solid geometry is summed only when the parameter gives exactly 0, so an element
                 // with a nonzero parameter never has its solids read.

@@ -50,7 +50,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             {
                 // Thickness is passed as a feature value instead of reading features from the room
                 // element.
-                VirualFeature feature = new VirualFeature();
+                VirtualFeature feature = new VirtualFeature();
                 feature.Name = "厚度";
                 feature.Value = param.GeoProperty.ToString();
                 cr.Num = curRow[0].ToString();

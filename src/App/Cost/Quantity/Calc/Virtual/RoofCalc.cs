@@ -48,7 +48,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
             cr.MapResult = mr;
             if (mr.ErrorInfo == null)
             {
-                VirualFeature feature = new VirualFeature();
+                VirtualFeature feature = new VirtualFeature();
                 feature.Name = "厚度";
                 feature.Value = param.GeoProperty.ToString();
                 cr.Num = curRow[0].ToString();

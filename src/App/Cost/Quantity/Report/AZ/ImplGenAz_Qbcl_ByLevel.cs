@@ -104,9 +104,9 @@ namespace PelvaRex.App.Cost.Quantity.Report.AZ
                 // floors.
                 if (levelName != r.LevelName)
                 {
-                    DataRow _nr = dt.NewRow();
-                    _nr[0] = $@"(bf_Levle){r.LevelName}";
-                    dt.Rows.Add(_nr);
+                    DataRow levelRow = dt.NewRow();
+                    levelRow[0] = $@"(bf_Levle){r.LevelName}";
+                    dt.Rows.Add(levelRow);
                     levelName = r.LevelName;
                     code = null;
                     name = null;

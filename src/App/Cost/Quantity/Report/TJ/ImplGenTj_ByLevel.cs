@@ -139,10 +139,10 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
             {
                 if (currLevel != item.LevelName)
                 {
-                    DataRow row_levle = dt.NewRow();
+                    DataRow levelRow = dt.NewRow();
                     // The "(bf_Levle)" prefix marks a storey heading row.
-                    row_levle[0] = $"(bf_Levle){item.LevelName}";
-                    dt.Rows.Add(row_levle);
+                    levelRow[0] = $"(bf_Levle){item.LevelName}";
+                    dt.Rows.Add(levelRow);
                     currLevel = item.LevelName;
                     // Clearing currType forces a category heading again in the new storey, even
                     // when the category is unchanged.

@@ -60,8 +60,8 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
             {
                 // A result whose number has no row in the template's 土建 table is skipped entirely
                 // and adds nothing to any total.
-                var ddr = DsTemplate.Tables["土建"].Select(string.Format("{0} = '{1}'", "序号", c.Num)).FirstOrDefault();
-                if (ddr == null)
+                var templateRow = DsTemplate.Tables["土建"].Select(string.Format("{0} = '{1}'", "序号", c.Num)).FirstOrDefault();
+                if (templateRow == null)
                     continue;
                 // Same code as the previous kept row: add to its quantity instead of starting a
                 // row, e.g. 2.5 + 1.5 gives 4.0 in the 工程量 column.
@@ -75,10 +75,10 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
                     // Numbering counts distinct codes only, so it stays 1, 2, 3 with no gaps for
                     // merged or skipped results.
                     dr[0] =  num;
-                    dr[1] =  ddr[2];//名称
+                    dr[1] =  templateRow[2];//名称
                     dr[2] =  c.Code;
-                    dr[3] =  ddr[7];//规格型号
-                    dr[4] =  ddr[8];//材质
+                    dr[3] =  templateRow[7];//规格型号
+                    dr[4] =  templateRow[8];//材质
                     dr[7] =  c.Unit;
                     dr[8] =  c.Quantity;
                     dt.Rows.Add(dr);

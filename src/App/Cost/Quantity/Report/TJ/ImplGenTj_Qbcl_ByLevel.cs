@@ -71,8 +71,8 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
                     // previous floor, so a code that spans two floors gets one row per floor.
                     code = null;
                 }
-                var ddr = DsTemplate.Tables["土建"].Select(string.Format("{0} = '{1}'", "序号", c.Num)).FirstOrDefault();
-                if (ddr == null)
+                var templateRow = DsTemplate.Tables["土建"].Select(string.Format("{0} = '{1}'", "序号", c.Num)).FirstOrDefault();
+                if (templateRow == null)
                     continue;
                 if (code == c.Code)
                 {
@@ -84,10 +84,10 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
                     // The sequence number carries on across floors and is not restarted at each
                     // floor header.
                     dr[0] =  num;
-                    dr[1] =  ddr[2];//名称
+                    dr[1] =  templateRow[2];//名称
                     dr[2] =  c.Code;
-                    dr[3] =  ddr[7];//规格型号
-                    dr[4] =  ddr[8];//材质
+                    dr[3] =  templateRow[7];//规格型号
+                    dr[4] =  templateRow[8];//材质
                     dr[7] =  c.Unit;
                     dr[8] =  c.Quantity;
                     dt.Rows.Add(dr);
