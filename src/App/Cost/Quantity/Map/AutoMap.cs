@@ -45,7 +45,7 @@ namespace PelvaRex.App.Cost.Quantity.Map
             // parameter group.
             string code = _Parameter.GetStringParameter(elementType
                , "构件分类编码"
-               , new List<BuiltInParameterGroup>() { (BuiltInParameterGroup)(-5000123) });
+               , new List<BuiltInParameterGroup>() { BuiltInParameterGroup.PG_DATA });
             if (string.IsNullOrEmpty(code))
             {
                 // An element with no code gets exactly one error record and no lookups.
@@ -347,7 +347,7 @@ namespace PelvaRex.App.Cost.Quantity.Map
                     continue;
                 }
                 //属性值匹配
-                string revitValue = _Parameter.GetStringParameter(el, paramname, new List<BuiltInParameterGroup>() { (BuiltInParameterGroup)(-5000123) });
+                string revitValue = _Parameter.GetStringParameter(el, paramname, new List<BuiltInParameterGroup>() { BuiltInParameterGroup.PG_DATA });
 
 
                 if (!ApplyMatchRule(paramvalue, revitValue))

@@ -81,7 +81,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
                 // elevation below from feet to metres.
                 cr.Quantity = param.RoomCeilingArea * 0.09290304;
                 cr.Features = CalcFeatures.GetFeatures(cr.El, curDr[4].ToString());
-                cr.Elevation = CalcSet.GetElevation(cr.El) * 0.3048;
+                cr.Elevation = CalcSet.GetElevation(cr.El) * CalcSet.UnitFt2Meter;
                 cr.LevelName = CalcSet.GetLevelName(cr.El, double.MinValue);
                 cr.GeoProperty = param.GeoProperty;
             }

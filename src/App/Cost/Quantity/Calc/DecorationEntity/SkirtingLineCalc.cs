@@ -73,10 +73,10 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
             
                 // The length in metres (ft × 0.3048) × the height in metres (mm / 1000), e.g. 100 ft ×
                 // 150 mm gives 30.48 × 0.15 = 4.572.
-                calcResult.Quantity = param.RoomPerimeter * 0.3048 * param.GeoProperty / 1000;
+                calcResult.Quantity = param.RoomPerimeter * CalcSet.UnitFt2Meter * param.GeoProperty / 1000;
                 calcResult.Features = CalcFeatures.GetFeatures( calcResult.El , drItem[4].ToString());
                 // Revit internal length is feet; 0.3048 converts it to metres.
-                calcResult.Elevation = CalcSet.GetElevation(calcResult.El)*0.3048;
+                calcResult.Elevation = CalcSet.GetElevation(calcResult.El) * CalcSet.UnitFt2Meter;
                 // Double.MinValue is passed instead of the computed elevation, so the level is
                 // resolved without it.
                 calcResult.LevelName = CalcSet.GetLevelName(calcResult.El, Double.MinValue);

@@ -71,10 +71,10 @@ namespace PelvaRex.App.Cost.Quantity.Calc.DecorationEntity
 
                 // The length in metres (ft × 0.3048) × the height in metres (mm / 1000), e.g. 84 ft ×
                 // 1200 mm gives 25.6032 × 1.2 ≈ 30.72.
-                calcResult.Quantity = param.RoomPerimeter * 0.3048 * param.GeoProperty / 1000;
+                calcResult.Quantity = param.RoomPerimeter * CalcSet.UnitFt2Meter * param.GeoProperty / 1000;
                 calcResult.Features = CalcFeatures.GetFeatures(calcResult.El, drItem[4].ToString());
                 // Feet to metres.
-                calcResult.Elevation = CalcSet.GetElevation(calcResult.El) * 0.3048;
+                calcResult.Elevation = CalcSet.GetElevation(calcResult.El) * CalcSet.UnitFt2Meter;
                 calcResult.LevelName = CalcSet.GetLevelName(calcResult.El, Double.MinValue);
                 calcResult.GeoProperty = param.GeoProperty;
             }

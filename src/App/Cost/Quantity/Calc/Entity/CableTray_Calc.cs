@@ -65,7 +65,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
                     cr.Quantity = l;
                     cr.Features = CalcFeatures.GetFeatures(this.Element, drItem[4].ToString());
                     // Stored Elevation is in feet; converted here.
-                    cr.Elevation = this.Elevation * 0.3048;
+                    cr.Elevation = this.Elevation * CalcSet.UnitFt2Meter;
                     cr.LevelName = this.LevelName;
                 }
                 results.Add(cr);
@@ -102,7 +102,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
                 }
             }
             // Feet to metres.
-            return totalLength * 0.3048;
+            return totalLength * CalcSet.UnitFt2Meter;
         }
     }
 }

@@ -64,7 +64,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
                     result.Quantity = quantity;                     
                     result.Features = CalcFeatures.GetFeatures(Element, drTemplate[4].ToString());     
                     // Elevation is in feet; 0.3048 gives metres, so 10 ft becomes 3.048 m.
-                    result.Elevation = Elevation * 0.3048;
+                    result.Elevation = Elevation * CalcSet.UnitFt2Meter;
                     result.LevelName = LevelName;
                 }
                 results.Add(result);
@@ -135,7 +135,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
                 double value = PelvaRex.RevitTools.SingleDoc._Parameter.GetDoubleParameter(el, "长度",new List<BuiltInParameterGroup>() { BuiltInParameterGroup.PG_GEOMETRY });
 
                 //Feet换算为米 这里进行了换算（所有几何计算换算）
-                value *= 0.3048;
+                value *= CalcSet.UnitFt2Meter;
 
                 return value;
             }

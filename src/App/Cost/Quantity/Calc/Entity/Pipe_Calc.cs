@@ -57,7 +57,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
                     result.Unit = drTemplate[11].ToString();
                     result.Quantity = quantity;                     
                     result.Features = CalcFeatures.GetFeatures(Element, drTemplate[4].ToString());     
-                    result.Elevation = Elevation * 0.3048;
+                    result.Elevation = Elevation * CalcSet.UnitFt2Meter;
                     result.LevelName = LevelName;
                 }
                 results.Add(result);
@@ -103,7 +103,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
                 }
             }
             // For example, 10 ft of pipe plus 0.5 ft at each fitting gives 11 ft, or 3.3528 m.
-            return length * 0.3048;
+            return length * CalcSet.UnitFt2Meter;
         }
     }
 }

@@ -63,7 +63,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 cr.Quantity = param.RoomCeilingArea * 0.09290304;
                 cr.Features = CalcFeatures.GetFeatures(cr.El, curRow[4].ToString());
                 // Feet are converted to metres.
-                cr.Elevation = CalcSet.GetElevation(cr.El) * 0.3048;
+                cr.Elevation = CalcSet.GetElevation(cr.El) * CalcSet.UnitFt2Meter;
                 cr.LevelName = CalcSet.GetLevelName(cr.El, double.MinValue);
                 cr.GeoProperty = param.GeoProperty;
             }

@@ -60,7 +60,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 cr.Unit = curRow[11].ToString();
                 cr.Quantity = param.RoomMetopeArea * 0.09290304;
                 cr.Features = CalcFeatures.GetFeatures(cr.El, curRow[4].ToString());
-                cr.Elevation = CalcSet.GetElevation(cr.El) * 0.3048;
+                cr.Elevation = CalcSet.GetElevation(cr.El) * CalcSet.UnitFt2Meter;
                 cr.LevelName = CalcSet.GetLevelName(cr.El, double.MinValue);
                 cr.GeoProperty = param.GeoProperty;
             }

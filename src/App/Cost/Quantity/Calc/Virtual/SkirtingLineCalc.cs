@@ -60,7 +60,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 result.MapTableName = DtTemplate.TableName;
 
                 result.Unit = row[11].ToString();;
-                result.Quantity = param.RoomPerimeter * 0.3048 * param.GeoProperty / 1000;
+                result.Quantity = param.RoomPerimeter * CalcSet.UnitFt2Meter * param.GeoProperty / 1000;
                 result.Features = CalcFeatures.GetFeatures(result.El, row[4].ToString());
                 result.Elevation = CalcSet.GetElevation(result.El) * CalcSet.UnitFt2Meter;
                 result.LevelName = CalcSet.GetLevelName(result.El);

@@ -62,7 +62,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 result.Unit = row[11].ToString();;
                 // The area is the perimeter in metres (ft × 0.3048) × the height in metres (mm / 1000).
                 // For example, 40 ft × 1200 mm gives 12.192 × 1.2 ≈ 14.63.
-                result.Quantity = param.RoomPerimeter * 0.3048 * param.GeoProperty / 1000;
+                result.Quantity = param.RoomPerimeter * CalcSet.UnitFt2Meter * param.GeoProperty / 1000;
                 result.Features = CalcFeatures.GetFeatures(result.El, row[4].ToString());
                 result.Elevation = CalcSet.GetElevation(result.El) * CalcSet.UnitFt2Meter;
                 result.LevelName = CalcSet.GetLevelName(result.El);
