@@ -37,14 +37,12 @@ namespace PelvaRex.App.Cost.Quantity.Calc
             // type-name lookup and take precedence over it.
             if (element as Room != null)
             {
-                Virtual.Virtual_Calc vir = new Virtual.Virtual_Calc((Room)element, dtTemplate);
-                return vir;
+                return new Virtual.Virtual_Calc((Room)element, dtTemplate);
             }
 
             else if (element.Name.IndexOf("bf_Decorate") == 0 )
             {
-                DecorationEntity.DecorationEntity_Calc deCalc = new DecorationEntity.DecorationEntity_Calc(element, dtTemplate);
-                return deCalc;
+                return new DecorationEntity.DecorationEntity_Calc(element, dtTemplate);
             }
 
             //返回Entity.Generic_Calc的类型对象。

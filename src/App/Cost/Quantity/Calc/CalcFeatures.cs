@@ -111,8 +111,6 @@ namespace PelvaRex.App.Cost.Quantity.Calc
         {
             if (String.IsNullOrEmpty(features)) return string.Empty;
 
-            int id = el.Id.IntegerValue;
-
             // Lines are split on "\n" alone, so a "\r\n" template leaves a trailing '\r' and the
             // line is no longer treated as ending in ':'.
             string[] feas = features.Split(new string[] { "\n" }, StringSplitOptions.None);

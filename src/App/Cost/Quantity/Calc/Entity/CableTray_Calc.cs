@@ -48,9 +48,6 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
                         return null;
                     }
 
-                    //构件属性参数
-                    string expression = drItem[10].ToString();
-
                     //计算
                     double l = CalcCableTrayLength(mr.El as CableTray);
 

@@ -43,8 +43,6 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Entity
                     // results already built.
                     if (drTemplate == null)
                         return null;
-                    string unit = drTemplate[10].ToString();
-
                     // A mapped element that is not a Pipe is cast to null and gets quantity 0.
                     double quantity = CalcPipeLength(mr.El as Pipe);   
 

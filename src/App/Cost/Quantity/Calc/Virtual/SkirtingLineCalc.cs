@@ -27,7 +27,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
 
         public override List<CalcResult> CalcArea(CalcParams param)
         {
-            List<CalcResult> results = new List<CalcResult>(); ;
+            List<CalcResult> results = new List<CalcResult>();
             if (param == null)
             {
                 return results;
@@ -55,11 +55,10 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 result.Code = param.Code;
                 result.El = param.Room;
                 result.Name = string.Empty;
-                // The cast throws if param.Room is not an Element.
-                result.RoomName = ((Element)param.Room).Name;
+                result.RoomName = param.Room.Name;
                 result.MapTableName = DtTemplate.TableName;
 
-                result.Unit = row[11].ToString();;
+                result.Unit = row[11].ToString();
                 result.Quantity = param.RoomPerimeter * CalcSet.UnitFt2Meter * param.GeoProperty / 1000;
                 result.Features = CalcFeatures.GetFeatures(result.El, row[4].ToString());
                 result.Elevation = CalcSet.GetElevation(result.El) * CalcSet.UnitFt2Meter;

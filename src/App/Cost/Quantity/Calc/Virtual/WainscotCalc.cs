@@ -30,7 +30,7 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
 
         public override List<CalcResult> CalcArea(CalcParams param)
         {
-            List<CalcResult> results = new List<CalcResult>(); ;
+            List<CalcResult> results = new List<CalcResult>();
             if (param == null)
             {
                 return results;
@@ -56,10 +56,10 @@ namespace PelvaRex.App.Cost.Quantity.Calc.Virtual
                 result.Code = param.Code;
                 result.El = param.Room;
                 result.Name = string.Empty;
-                result.RoomName = ((Element)param.Room).Name;
+                result.RoomName = param.Room.Name;
                 result.MapTableName = DtTemplate.TableName;
 
-                result.Unit = row[11].ToString();;
+                result.Unit = row[11].ToString();
                 // The area is the perimeter in metres (ft × 0.3048) × the height in metres (mm / 1000).
                 // For example, 40 ft × 1200 mm gives 12.192 × 1.2 ≈ 14.63.
                 result.Quantity = param.RoomPerimeter * CalcSet.UnitFt2Meter * param.GeoProperty / 1000;

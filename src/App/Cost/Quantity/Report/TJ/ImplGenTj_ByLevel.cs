@@ -72,7 +72,7 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
             {
                 // The Num value is quoted into a DataTable filter, so single quotes are doubled to
                 // keep the expression valid.
-                var row_tpl = DsTemplate.Tables["土建"].Select($"{"序号"} = '{item.Num?.Replace("'", "''")}'").FirstOrDefault();
+                var row_tpl = DsTemplate.Tables["土建"].Select($"序号 = '{item.Num?.Replace("'", "''")}'").FirstOrDefault();
                 if (row_tpl == null) continue;
                 if (row_tpl[16] != null)
                 {
@@ -161,7 +161,7 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
                 }
 
                 // 获取定额匹配行
-                DataRow row = DsTemplate.Tables["土建"].Select($"{"序号"} = '{item.Num?.Replace("'", "''")}'").FirstOrDefault();
+                DataRow row = DsTemplate.Tables["土建"].Select($"序号 = '{item.Num?.Replace("'", "''")}'").FirstOrDefault();
                 // Items with no template row are skipped, but their headings have already been
                 // added.
                 if (row == null) continue;

@@ -54,7 +54,7 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
             // caller did not sort.
             crs = crs.OrderBy(q => q.Code).ToList();
             var num = 1;
-            var code = (string)null;
+            string code = null;
             DataRow dr = null;
             foreach (var c in crs)
             {

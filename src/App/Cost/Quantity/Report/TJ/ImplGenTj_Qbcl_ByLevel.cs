@@ -51,8 +51,8 @@ namespace PelvaRex.App.Cost.Quantity.Report.TJ
             // codes sit together inside it.
             crs = crs.OrderBy(q => q.LevelName).ThenBy(q => q.Code).ToList();
             var num = 1;
-            var level = (string)null;
-            var code = (string)null;
+            string level = null;
+            string code = null;
             DataRow dr = null;
             DataRow r;
             foreach (var c in crs)
